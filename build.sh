@@ -1,0 +1,66 @@
+#!/usr/bin/env bash
+# Сборка RalreDex под Mono: ./build.sh — собрать и сложить образ установки out/agent/;
+# ./build.sh test — собрать и прогнать все тесты (последняя строка: "N passed, N failed").
+set -euo pipefail
+cd "$(dirname "$0")"
+ROOT=$PWD
+
+# Части, которые собираются сейчас (имя для тестов и путь к проекту).
+PARTS=(
+  "Abstractions:001_RalreDexAgentExtensibility/RalreDex.Agent.Abstractions.csproj"
+  "Statistics:003_RalreDexStatistics/RalreDex.Statistics.csproj"
+)
+
+install_prerequisites() {
+  local missing=()
+  command -v mono >/dev/null || missing+=(mono-complete)
+  command -v xvfb-run >/dev/null || missing+=(xvfb)
+  command -v xauth >/dev/null || missing+=(xauth)
+  [ -e /usr/include/sqlite3.h ] || missing+=(libsqlite3-dev)
+  if [ ${#missing[@]} -gt 0 ]; then
+    apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+  fi
+}
+
+part_names() { local IFS=' '; local names=(); for p in "${PARTS[@]}"; do names+=("${p%%:*}"); done; echo "${names[*]}"; }
+
+build_parts() {
+  for p in "${PARTS[@]}"; do
+    dotnet build "${p#*:}" -c Release -nologo -v q -clp:ErrorsOnly
+  done
+}
+
+assemble_image() {
+  local out=$ROOT/out/agent
+  rm -rf "$out"; mkdir -p "$out/Modules"
+  for p in "${PARTS[@]}"; do
+    local name=${p%%:*} dir; dir=$(dirname "${p#*:}")/bin/Release
+    case $name in
+      Agent) cp -r "$dir"/. "$out/" ;;
+      Updater) cp "$dir"/RalreDex.Updater.exe* "$out/" ;;
+      Statistics|OneC) mkdir -p "$out/Modules/$name"; cp "$dir"/*.dll "$out/Modules/$name/"; rm -f "$out/Modules/$name/RalreDex.Agent.Abstractions.dll" ;;
+    esac
+  done
+}
+
+run_tests() {
+  dotnet build tests/RalreDex.Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly "-p:Parts=$(part_names)"
+  local runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+  local log; log=$(mktemp)
+  set +e
+  xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/bin/Release/RalreDex.Tests.dll -noshadow -parallel none 2>&1 | tee "$log"
+  set -e
+  local total failed errors
+  total=$(grep -oE 'Total: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)
+  failed=$(grep -oE 'Failed: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)
+  errors=$(grep -oE 'Errors: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 1)
+  [ -n "$total" ] || total=0
+  failed=$((failed + errors))
+  echo "$((total - failed)) passed, $failed failed"
+  [ "$total" -gt 0 ] && [ "$failed" -eq 0 ]
+}
+
+install_prerequisites
+build_parts
+assemble_image
+if [ "${1:-}" = "test" ]; then run_tests; fi
