@@ -1437,7 +1437,7 @@ internal sealed class LocalStorageService : IDisposable
             Directory.CreateDirectory(dateDirectory);
             // The backup is one file per local day. Within the hour after its last write the
             // existing file is kept; after that it is replaced by a fresh snapshot.
-            var target = Path.Combine(dateDirectory, $"ralredex-local-{now:yyyyMMdd}.fmbak");
+            var target = Path.Combine(dateDirectory, $"ralredex-local-{now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}.fmbak");
             if (!force && File.Exists(target) &&
                 DateTime.UtcNow - File.GetLastWriteTimeUtc(target) < TimeSpan.FromHours(1))
             {
@@ -1527,6 +1527,7 @@ internal sealed class LocalStorageService : IDisposable
                 {
                     try
                     {
+                        var snapshotWrittenUtc = File.GetLastWriteTimeUtc(backup);
                         var builder = new SqliteConnectionStringBuilder
                         {
                             DataSource = backup,
@@ -1566,6 +1567,8 @@ internal sealed class LocalStorageService : IDisposable
                         using var vacuum = connection.CreateCommand();
                         vacuum.CommandText = "VACUUM";
                         vacuum.ExecuteNonQuery();
+                        // The purge is not a new snapshot: CreateBackupIfDue judges the age by this time.
+                        File.SetLastWriteTimeUtc(backup, snapshotWrittenUtc);
                     }
                     catch (Exception ex)
                     {
