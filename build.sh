@@ -9,6 +9,7 @@ ROOT=$PWD
 PARTS=(
   "Abstractions:001_RalreDexAgentExtensibility/RalreDex.Agent.Abstractions.csproj"
   "Statistics:003_RalreDexStatistics/RalreDex.Statistics.csproj"
+  "OneC:006_RalreDexOneC/RalreDex.OneC.Module.csproj"
 )
 
 install_prerequisites() {
@@ -26,6 +27,7 @@ part_names() { local IFS=' '; local names=(); for p in "${PARTS[@]}"; do names+=
 
 build_parts() {
   for p in "${PARTS[@]}"; do
+    [ "${p%%:*}" = Setup ] && continue  # установщик встраивает образ, его собирает pack_setup
     dotnet build "${p#*:}" -c Release -nologo -v q -clp:ErrorsOnly
   done
 }
@@ -43,7 +45,25 @@ assemble_image() {
   done
 }
 
+# Образ out/agent/ упаковывается в out/RalreDex.Agent.Payload.zip, который RalreDex.Setup.exe встраивает.
+pack_setup() {
+  case " $(part_names) " in *" Setup "*) ;; *) return 0 ;; esac
+  rm -f "$ROOT/out/RalreDex.Agent.Payload.zip"
+  python3 - "$ROOT/out/agent" "$ROOT/out/RalreDex.Agent.Payload.zip" <<'PY'
+import os, sys, zipfile
+root, target = sys.argv[1], sys.argv[2]
+with zipfile.ZipFile(target, "w", zipfile.ZIP_DEFLATED) as archive:
+    for folder, _, files in os.walk(root):
+        for name in files:
+            path = os.path.join(folder, name)
+            archive.write(path, os.path.relpath(path, root).replace(os.sep, "/"))
+PY
+  dotnet build 002_RalreDexSetup/RalreDex.Setup.csproj -c Release -nologo -v q -clp:ErrorsOnly
+}
+
 run_tests() {
+  # Заменитель-сервер (net10.0) для тестов; tests/Common/StubServer.cs запускает его сам.
+  dotnet build stubs/Server/RalreDex.StubServer.csproj -c Release -nologo -v q -clp:ErrorsOnly
   dotnet build tests/RalreDex.Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly "-p:Parts=$(part_names)"
   local runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
   local log; log=$(mktemp)
@@ -63,4 +83,5 @@ run_tests() {
 install_prerequisites
 build_parts
 assemble_image
+pack_setup
 if [ "${1:-}" = "test" ]; then run_tests; fi

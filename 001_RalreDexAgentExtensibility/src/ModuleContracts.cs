@@ -91,7 +91,8 @@ public sealed record ModuleMetadata(
     string DisplayName,
     Version Version,
     string Description = "",
-    bool CanConfigure = false);
+    bool CanConfigure = false,
+    bool EnabledByDefault = true);
 
 public sealed record ModuleCommand(
     string Id,

@@ -14,7 +14,7 @@ internal sealed class PairingApiClient : IDisposable
     private const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
     private readonly HttpClient _http;
 
-    public PairingApiClient() : this(new HttpClient(CreatePrimaryHandler()) { BaseAddress = new Uri(CanonicalApiUrl.TrimEnd('/') + "/", UriKind.Absolute), Timeout = TimeSpan.FromSeconds(20) })
+    public PairingApiClient() : this(new HttpClient(CreatePrimaryHandler()) { BaseAddress = new Uri((LoopbackApiUrl ?? CanonicalApiUrl).TrimEnd('/') + "/", UriKind.Absolute), Timeout = TimeSpan.FromSeconds(20) })
     {
     }
 
@@ -23,6 +23,20 @@ internal sealed class PairingApiClient : IDisposable
         _http = http;
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("RalreDex-Setup/" + ApplicationVersion);
     }
+
+    /// <summary>
+    /// RALREDEX_PAIRING_API_URL points the preview and the agent's activation at a server on this
+    /// machine; it is honoured only for a loopback http(s) URL, anything else is ignored.
+    /// </summary>
+    public static string? LoopbackApiUrl =>
+        Uri.TryCreate(Environment.GetEnvironmentVariable("RALREDEX_PAIRING_API_URL")?.Trim(), UriKind.Absolute, out var uri) &&
+        uri.IsLoopback && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) ? uri.GetLeftPart(UriPartial.Authority) : null;
+
+    /// <summary>
+    /// The agent activates pairing codes only at its canonical host (005 PlatformApiClient), or at
+    /// the loopback server above in its test-data mode.
+    /// </summary>
+    public static string AgentApiUrl => LoopbackApiUrl ?? "https://api.agent-platform.example";
 
     public static string ApplicationVersion => Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.0.0";
     public static string Platform => "windows";

@@ -60,7 +60,7 @@ namespace RalreDex.Setup
         public static InstallationAuthority FromPairing(string canonicalCode, PairingPreview preview)
         {
             return new InstallationAuthority(
-                "https://api.ralredex.ru",
+                PairingApiClient.AgentApiUrl,
                 canonicalCode,
                 preview.PreviewToken,
                 string.Empty,

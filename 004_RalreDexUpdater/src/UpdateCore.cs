@@ -96,7 +96,7 @@ internal sealed record UpdateOptions(
         // A null server from a failed TryCreate short-circuits before Scheme is read; plain HTTP
         // passes only for loopback hosts such as localhost or 127.0.0.1.
         if (!Uri.TryCreate(Required("server", values), UriKind.Absolute, out var server) ||
-            server.Scheme != Uri.UriSchemeHttps && !server.IsLoopback)
+            server.Scheme != Uri.UriSchemeHttps && !(server.Scheme == Uri.UriSchemeHttp && server.IsLoopback))
             throw new ArgumentException("Сервер обновлений должен использовать HTTPS (HTTP разрешён только для localhost).");
         var executableName = Required("executable", values);
         var fileName = Path.GetFileName(executableName);

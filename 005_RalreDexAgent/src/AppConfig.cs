@@ -18,6 +18,7 @@ internal sealed class AppConfig
     public bool PlatformLeadBaselineEstablished { get; set; }
     public int BaselineStateVersion { get; set; }
     public bool LocalStorageEnabled { get; set; }
+    public bool LFluxEnabled { get; set; }
     public AppConfig Clone(bool includeSecrets = true) => new()
     {
         SiteUrl = SiteUrl, UserRole = UserRole, ControlPanelUrl = ControlPanelUrl, PollIntervalSeconds = PollIntervalSeconds,
@@ -28,7 +29,7 @@ internal sealed class AppConfig
         UpdateServerUrl = UpdateServerUrl, OrganizationCode = OrganizationCode, UpdateChannel = UpdateChannel,
         DeviceId = DeviceId, WorkplaceMode = WorkplaceMode, PhysicalWorkstationId = PhysicalWorkstationId,
         WorkplaceProfileLabel = WorkplaceProfileLabel, ExpectedEmployeeCount = ExpectedEmployeeCount,
-        BoundOperatorId = BoundOperatorId, LocalStorageEnabled = LocalStorageEnabled,
+        BoundOperatorId = BoundOperatorId, LocalStorageEnabled = LocalStorageEnabled, LFluxEnabled = LFluxEnabled,
         LocalStorageRetentionDays = LocalStorageRetentionDays, LocalStorageDailyArchive = LocalStorageDailyArchive,
         ApiKey = ApiKey, DeviceToken = DeviceToken, UpdatePublicKeyPem = UpdatePublicKeyPem,
         LocalStoragePassword = includeSecrets ? LocalStoragePassword : string.Empty

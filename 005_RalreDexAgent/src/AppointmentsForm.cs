@@ -480,7 +480,7 @@ internal sealed class AppointmentsForm : Form
         // already selected.
         if (_lFluxEnabled)
         {
-            await _lFluxInbox.StartAsync(activate: _productTabs.SelectedTab == _lFluxPage);
+            await _lFluxInbox.StartAsync(selectFirst: _productTabs.SelectedTab == _lFluxPage);
             CanUseUi(lifetimeGeneration);
         }
     }
@@ -526,8 +526,14 @@ internal sealed class AppointmentsForm : Form
         {
             using var platform = new PlatformApiClient(config);
             var configuration = await platform.GetLicenseAsync(_lifetimeCancellation.Token);
-            SetProductVisibility(configuration.RFluxEnabled, configuration.LFluxEnabled);
+            // The answer carries the server's operator policy, and the inbox follows the LFlux
+            // switch both ways, so a product switched on later is not left disabled. The director
+            // flag is set before the tabs are rebuilt, which add its page.
+            _operatorActions.ApplyConfiguration(configuration.Configuration);
+            ApplyOperatorPolicyToModules();
+            _lFluxInbox.SetProductEnabled(configuration.LFluxEnabled);
             _directorEnabled = configuration.DirectorDashboardEnabled;
+            SetProductVisibility(configuration.RFluxEnabled, configuration.LFluxEnabled);
             _productConfigurationLoaded = true;
             _connectivity.ObservedAt = DateTimeOffset.Now;
             _connectivity.Platform = ConnectionComponentStatus.Connected();
@@ -946,7 +952,7 @@ internal sealed class AppointmentsForm : Form
                 {
                     using var platform = new PlatformApiClient(config);
                     var feed = await platform.GetRecentLeadsAsync(
-                        maxItems: 500,
+                        limit: 500,
                         _lifetimeCancellation.Token);
                     if (!CanUseUi(lifetimeGeneration))
                     {
@@ -1045,11 +1051,11 @@ internal sealed class AppointmentsForm : Form
                 try
                 {
                     // The snapshot is written before the fallback read. The read therefore sees
-                    // both the rows just stored and older rows; fullSnapshot: false means this
-                    // write does not stand for the complete set.
+                    // both the rows just stored and older rows; enqueueNotifications: false means
+                    // this write queues no desktop notifications.
                     var writeResult = await _localStorage.StoreAppointmentsAsync(
                         items,
-                        fullSnapshot: false,
+                        enqueueNotifications: false,
                         _lifetimeCancellation.Token);
                     _connectivity.LocalStorage = writeResult.Success
                         ? ConnectionComponentStatus.Connected()
@@ -1322,7 +1328,7 @@ internal sealed class AppointmentsForm : Form
                 }
             }
             await RefreshOperatorsAsync();
-            await _lFluxInbox.StartAsync(activate: false);
+            await _lFluxInbox.StartAsync(selectFirst: false);
         }
         catch (OperationCanceledException) when (!CanUseUi(_lifetimeGeneration))
         {

@@ -47,6 +47,7 @@ internal sealed class ClientProducts
 {
     [JsonPropertyName("rflux")] public ClientProductAvailability RFlux { get; set; } = new();
     [JsonPropertyName("lflux")] public ClientProductAvailability LFlux { get; set; } = new();
+    [JsonPropertyName("director")] public ClientProductAvailability Director { get; set; } = new();
 }
 internal sealed class ClientProductAvailability
 {

@@ -19,5 +19,6 @@ internal enum ConnectionComponentState
     Degraded,
     AccessDenied,
     Unavailable,
-    Faulted
+    Faulted,
+    RateLimited
 }

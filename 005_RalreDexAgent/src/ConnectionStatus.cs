@@ -21,10 +21,10 @@ internal readonly record struct ConnectionComponentStatus(
         => new(ConnectionComponentState.Connected);
 
     /// <summary>
-    /// Sorts a failure into three states: 401 or 403 anywhere in the chain gives AccessDenied, any
-    /// other HTTP status gives Faulted, and no status at all (refused connection, DNS, timeout)
-    /// gives Unavailable. The tray uses this split to tell "server reachable" apart from "no
-    /// connection".
+    /// Sorts a failure into four states: 401 or 403 anywhere in the chain gives AccessDenied, 429
+    /// gives RateLimited, any other HTTP status gives Faulted, and no status at all (refused
+    /// connection, DNS, timeout) gives Unavailable. The tray uses this split to tell "server
+    /// reachable" apart from "no connection".
     /// </summary>
     public static ConnectionComponentStatus FromException(Exception exception)
     {
@@ -36,6 +36,11 @@ internal readonly record struct ConnectionComponentStatus(
                 ConnectionComponentState.AccessDenied,
                 UserErrorText.ForConnection(exception));
         }
+
+        if (http?.StatusCode == (System.Net.HttpStatusCode)429)
+            return new(
+                ConnectionComponentState.RateLimited,
+                UserErrorText.ForConnection(exception));
 
         // A status code means the server answered, so the platform counts as reachable even though
         // the call failed.
@@ -118,6 +123,7 @@ internal sealed class ConnectionOverview
             ConnectionComponentState.Connected => "●  Подключено · " + time,
             ConnectionComponentState.AccessDenied => "●  Сервер доступен · доступ ограничен · " + time,
             ConnectionComponentState.Faulted => "●  Сервер доступен · ошибка сервиса · " + time,
+            ConnectionComponentState.RateLimited => "●  Сервер доступен · слишком много запросов · " + time,
             ConnectionComponentState.NotConfigured => "●  Платформа не настроена",
             ConnectionComponentState.Unavailable => "●  Нет связи с платформой · " + time + DetailSuffix(Platform.Message),
             _ => "●  Проверяем платформу…"
@@ -136,6 +142,7 @@ internal sealed class ConnectionOverview
         ConnectionComponentState.Unavailable
             or ConnectionComponentState.AccessDenied
             or ConnectionComponentState.Faulted
+            or ConnectionComponentState.RateLimited
             => Platform.Message,
         _ => string.Empty
     };
@@ -174,6 +181,7 @@ internal sealed class ConnectionOverview
             ConnectionComponentState.AccessDenied => "нет доступа",
             ConnectionComponentState.Unavailable => "недоступен",
             ConnectionComponentState.Faulted => "ошибка",
+            ConnectionComponentState.RateLimited => "слишком много запросов",
             _ => "проверяется"
         };
 
@@ -202,10 +210,9 @@ internal sealed class ConnectionOverview
 
         var authRequired = connected.Clone();
         authRequired.Platform = ConnectionComponentStatus.FromException(
-            new HttpRequestException(
+            new PlatformApiException(
                 "Forbidden",
-                null,
-                System.Net.HttpStatusCode.Forbidden));
+                (int)System.Net.HttpStatusCode.Forbidden));
 
         if (!authRequired.PlatformText().Contains("Сервер доступен", StringComparison.Ordinal)
             || authRequired.PlatformText().Contains("Нет связи", StringComparison.Ordinal))

@@ -107,8 +107,9 @@ internal sealed class DesktopNotificationDeliveryCoordinator
 
             var config = _configProvider();
             using var client = new PlatformApiClient(config);
-            var response = await client.ClaimNotificationsAsync(
-                interactiveSession ? "interactive-tray" : "background",
+            var response = await client.ClaimDesktopNotificationsAsync(
+                interactiveSession,
+                new[] { normalized },
                 cancellationToken);
 
             // Kind is compared case-insensitively and ItemId exactly, matching how Key normalizes
@@ -200,10 +201,16 @@ internal sealed class DesktopNotificationDeliveryCoordinator
         {
             var config = _configProvider();
             using var client = new PlatformApiClient(config);
-            var response = await client.AcknowledgeNotificationAsync(
-                pending.Kind,
-                pending.ItemId,
-                pending.LeaseId,
+            var response = await client.AckDesktopNotificationsAsync(
+                new[]
+                {
+                    new DesktopNotificationAckItem
+                    {
+                        Kind = pending.Kind,
+                        ItemId = pending.ItemId,
+                        LeaseId = pending.LeaseId
+                    }
+                },
                 cancellationToken);
 
             var status = NormalizeStatus(response.Status);

@@ -43,6 +43,8 @@ internal sealed class LFluxInboxControl : UserControl
     private bool _isLocalThreadCopy;
     private bool _disposing;
 
+    public bool IsProductEnabled => _productEnabled;
+
     public event Action<int>? UnreadCountChanged;
     public event Action<bool>? AvailabilityChanged;
 

@@ -55,6 +55,8 @@ internal sealed class OperatorActionCoordinator
             ? _serverPolicy?.BoundOperatorId
             : ParseOperatorId(_configProvider().BoundOperatorId);
 
+    public bool UsesBoundOperator => BoundOperatorId.HasValue;
+
     public IReadOnlyList<AgentOperator> Operators => _operators;
 
     public IReadOnlyList<AgentOperator> ActiveOperators => _activeOperators;

@@ -442,6 +442,36 @@ internal sealed class PlatformApiClient : IDisposable
         return await response.Content.ReadFromJsonAsync<ClientConfiguration>(cancellationToken);
     }
 
+    /// <summary>
+    /// Reads the product switches from the device configuration as the tray's poll does: a missing
+    /// products block keeps RFlux on and LFlux off, and a refused answer (401/403) means no product
+    /// at all. Any other failure is thrown.
+    /// </summary>
+    public async Task<PlatformLicense> GetLicenseAsync(CancellationToken cancellationToken = default)
+    {
+        ClientConfiguration? configuration;
+        try
+        {
+            configuration = await GetConfigurationAsync(cancellationToken);
+        }
+        catch (HttpRequestException exception) when (exception is { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden })
+        {
+            return new PlatformLicense(false, false, false, null);
+        }
+        return new PlatformLicense(
+            configuration?.Products?.RFlux.Enabled ?? true,
+            configuration?.Products?.LFlux.Enabled ?? false,
+            configuration?.Products?.Director.Enabled ?? false,
+            configuration);
+    }
+
+    /// <summary>
+    /// True when the server answered the configuration call with a body that is not a readable
+    /// configuration: a licence configuration may exist now that this version cannot read, so the
+    /// caller keeps its products as they are instead of treating it as a plain failure.
+    /// </summary>
+    public static bool LicenseConfigurationMayNowExist(Exception exception) => exception is JsonException;
+
     public async Task<PlatformUpdateManifest> GetUpdateManifestAsync(string channel, CancellationToken cancellationToken = default)
     {
         var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.0.0";
@@ -509,7 +539,7 @@ internal sealed class PlatformApiClient : IDisposable
         };
         // The status code is carried on the exception so that callers can branch on it without
         // parsing the text.
-        throw new HttpRequestException(message, null, response.StatusCode);
+        throw new PlatformApiException(message, (int)response.StatusCode);
     }
 
     private static string SafeServerMessage(string payload)

@@ -41,7 +41,7 @@ sealed class TrayApplicationContext : ApplicationContext
     {
         _config = _store.Load();
         _desktopNotificationDelivery = new DesktopNotificationDeliveryCoordinator(
-            () => _config.Clone(protectSensitiveData: true));
+            () => _config.Clone(includeSecrets: false));
         ConfigureLocalStorage();
 
         var menu = new ContextMenuStrip();
@@ -940,7 +940,7 @@ sealed class TrayApplicationContext : ApplicationContext
     void OpenAppointmentsPage()
     {
         if (!RalreDexSiteClient.TryNormalizeSiteUrl(_config.SiteUrl, out var siteUrl)) return;
-        OpenUrl(new Uri(siteUrl, "/wp-admin/edit.php?post_type=ralredex_appointment").ToString());
+        OpenUrl(new Uri(siteUrl, "wp-admin/edit.php?post_type=ralredex_appointment").ToString());
     }
 
     void OpenLocalStorageDirectory()
@@ -1030,7 +1030,7 @@ sealed class TrayApplicationContext : ApplicationContext
             return;
         }
         if (!RalreDexSiteClient.TryNormalizeSiteUrl(_config.SiteUrl, out var siteUrl)) return;
-        OpenUrl(new Uri(siteUrl, "/wp-admin/admin.php?page=ralredex-control").ToString());
+        OpenUrl(new Uri(siteUrl, "wp-admin/admin.php?page=ralredex-control").ToString());
     }
 
     Action? ResolveNotificationAction(string? actionUrl)
@@ -1410,6 +1410,8 @@ sealed class TrayApplicationContext : ApplicationContext
                 startInfo.ArgumentList.Add("--" + item.Item1);
                 startInfo.ArgumentList.Add(item.Item2);
             }
+            // Mono ignores ArgumentList: the same arguments go into Arguments, quoted as Windows does.
+            startInfo.Arguments = string.Join(" ", startInfo.ArgumentList.Select(argument => "\"" + System.Text.RegularExpressions.Regex.Replace(argument, @"(\\*)(""|$)", match => match.Groups[1].Value + match.Value.Replace("\"", "\\\"")) + "\""));
             process = Process.Start(startInfo) ??
                 throw new InvalidOperationException(
                     "Не удалось запустить RalreDex Updater.");

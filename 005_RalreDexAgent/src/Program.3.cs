@@ -4,7 +4,7 @@ using RalreDex.Agent.Extensibility;
 
 namespace RalreDex.Agent;
 
-internal static class Program
+internal static partial class Program
 {
     /// <summary>
     /// Test host that keeps secrets in memory, discards notifications, URLs and logs, and stores

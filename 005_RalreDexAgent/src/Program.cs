@@ -242,7 +242,7 @@ static partial class Program
             var config = store.Load();
             // The copy includes protected state so FeedState can compare the old and new identity
             // after all changes are applied.
-            var previousConfig = config.Clone(includeProtectedState: true);
+            var previousConfig = config.Clone(includeSecrets: true);
             var role = ArgumentValue(arguments, "role");
             // Only the two known roles are accepted; any other value leaves the stored role
             // unchanged.
@@ -431,7 +431,7 @@ static partial class Program
             }
 
             var config = store.Load();
-            var previousConfig = config.Clone(includeProtectedState: true);
+            var previousConfig = config.Clone(includeSecrets: true);
             config.UpdateServerUrl = request.ApiUrl.TrimEnd('/');
             config.UpdateChannel = string.IsNullOrWhiteSpace(request.Channel)
                 ? "stable" : request.Channel.Trim().ToLowerInvariant();
@@ -955,7 +955,7 @@ static partial class Program
                 PlatformLeadBaselineEstablished = true,
                 BaselineStateVersion = 1
             };
-            var authorityAfter = authorityBefore.Clone(includeProtectedState: true);
+            var authorityAfter = authorityBefore.Clone(includeSecrets: true);
             authorityAfter.ApiKey = "rotated-site-key";
             authorityAfter.DeviceToken = "rotated-device-token";
             FeedState.ResetIfIdentityChanged(authorityBefore, authorityAfter);

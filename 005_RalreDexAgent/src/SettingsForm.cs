@@ -28,7 +28,7 @@ internal sealed class SettingsForm : Form
         // Works on a full copy including the secret, so enrollment can write device credentials
         // into Result while the dialog is open; the caller's AppConfig is left untouched until
         // Save replaces Result.
-        Result = current.Clone(includeSecret: true);
+        Result = current.Clone(includeSecrets: true);
 
         Text = "RalreDex Agent — настройки";
         StartPosition = FormStartPosition.CenterScreen;
@@ -286,7 +286,7 @@ internal sealed class SettingsForm : Form
     {
         // Starts from Result rather than from the constructor's argument, so credentials set by a
         // successful enrollment in this session are carried into the saved config.
-        config = Result.Clone(includeSecret: true);
+        config = Result.Clone(includeSecrets: true);
 
         if (!RalreDexSiteClient.TryNormalizeSiteUrl(_siteUrl.Text, out var siteUri))
         {

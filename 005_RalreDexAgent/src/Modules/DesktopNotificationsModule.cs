@@ -11,7 +11,7 @@ internal sealed partial class DesktopNotificationsModule : IRalreDexModule, IDis
             "Уведомления Windows",
             new Version(1, 0, 0),
             "Показывает системные уведомления о новых записях.",
-            enabledByDefault: false);
+            EnabledByDefault: false);
     }
 
     public void Initialize(IModuleHost host) => _host = host;

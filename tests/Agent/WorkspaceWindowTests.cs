@@ -1,0 +1,186 @@
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using RalreDex.Agent;
+using Xunit;
+
+namespace RalreDex.Tests;
+
+public sealed class WorkspaceWindowTests
+{
+    private const string LockedProducts = "\"products\":{\"rflux\":{\"enabled\":false},\"lflux\":{\"enabled\":false},\"director\":{\"enabled\":false}}";
+
+    [Fact]
+    public async Task TabStripAndDirectorPageBuildOfflineAndTheBadgeMarksOnlyTheLiveLFluxPage()
+    {
+        using var form = new AppointmentsForm(() => new AppConfig(), null);
+        var tabs = All<ProductTabControl>(form).Single();
+        var dashboard = new DirectorDashboardControl(() => new AppConfig());
+        Assert.Equal(DockStyle.Fill, tabs.Dock);
+        Assert.False(tabs.IsHandleCreated);
+        await dashboard.ActivateAsync();
+        Assert.Contains(All<Label>(dashboard), label => label.Text == "Подключите компьютер к платформе RalreDex.");
+        dashboard.Dispose();
+
+        using var strip = new ProductTabControl { Size = new Size(700, 400) };
+        var live = new TabPage("LFlux — лайф-чат");
+        var locked = new TabPage("LFlux — лайф-чат");
+        strip.TabPages.AddRange([locked, live]);
+        strip.LFluxPage = live;
+        int RedPixels(int index, int unread)
+        {
+            strip.LFluxUnreadCount = unread;
+            using var bitmap = new Bitmap(230, 34);
+            using var graphics = Graphics.FromImage(bitmap);
+            var bounds = new Rectangle(0, 0, 230, 34);
+            typeof(TabControl).GetMethod("OnDrawItem", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(strip, [new DrawItemEventArgs(graphics, strip.Font, bounds, index, DrawItemState.None)]);
+            var red = Color.FromArgb(214, 45, 52).ToArgb();
+            return Enumerable.Range(0, 230 * 34).Count(pixel => bitmap.GetPixel(pixel % 230, pixel / 230).ToArgb() == red);
+        }
+        Assert.True(RedPixels(1, 150) > 100);
+        Assert.Equal(0, RedPixels(0, 150));
+        Assert.Equal(0, RedPixels(1, 0));
+    }
+
+    [Fact]
+    public void FreeSlotActionsFollowTheSelectedSlotsStatus()
+    {
+        var coordinator = new OperatorActionCoordinator(() => new AppConfig());
+        using var control = new StomFreeSlotsControl(() => new AppConfig(), coordinator);
+        string[] names = ["_cancelButton", "_takeButton", "_callbackButton", "_bookButton", "_refuseButton", "_reopenButton"];
+        string Enabled(StomFreeSlot? slot)
+        {
+            Invoke(control, "RenderSlots", (IEnumerable<StomFreeSlot>)(slot is null ? [] : [slot]), null);
+            return string.Concat(names.Select(name => Field<Button>(control, name).Enabled ? "1" : "0"));
+        }
+        StomFreeSlot Slot(string status, long? lead = null, bool called = false) => new()
+        {
+            Id = Guid.NewGuid(),
+            StartAt = DateTimeOffset.Now.AddDays(1),
+            EndAt = DateTimeOffset.Now.AddDays(1).AddHours(1),
+            Status = status,
+            ReservationLeadId = lead,
+            CallbackCompletedAt = called ? DateTimeOffset.Now : null
+        };
+
+        Assert.Equal("000000", Enabled(null));
+        Assert.Equal("100000", Enabled(Slot("published")));
+        Assert.Equal("010001", Enabled(Slot("reserved", 7)));
+        Assert.Equal("000001", Enabled(Slot("reserved")));
+        Assert.Equal("001001", Enabled(Slot("callback_in_progress", 7)));
+        Assert.Equal("000111", Enabled(Slot(" Callback_In_Progress ", 7, called: true)));
+        Assert.Equal("000000", Enabled(Slot("booked", 7, called: true)));
+        Assert.Equal("000001", Enabled(Slot("refused", 7, called: true)));
+        Assert.Equal("000000", Enabled(Slot("cancelled")));
+
+        typeof(StomFreeSlotsControl).GetField("_busy", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(control, true);
+        Assert.Equal("000000", Enabled(Slot("published")));
+        typeof(StomFreeSlotsControl).GetField("_busy", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(control, false);
+        coordinator.ApplyConfiguration(new ClientConfiguration { SchemaVersion = 3, OperatorPolicy = new ClientOperatorPolicy { ActionsEnabled = false } });
+        Assert.Equal("000000", Enabled(Slot("reserved", 7)));
+    }
+
+    [Fact]
+    public async Task LicenceReadsTheProductsBlockAndTakesRefusalOrSwitchedOffAsNoProduct()
+    {
+        using var server = new ConfigServer(
+            (200, "{\"schema_version\":3," + LockedProducts + "}"),
+            (403, "{\"message\":\"Устройство отключено\"}"),
+            (401, ""),
+            (200, "<html>not json</html>"),
+            (500, ""));
+        using var client = new PlatformApiClient(server.Config);
+
+        var switchedOff = await client.GetLicenseAsync();
+        Assert.False(switchedOff.RFluxEnabled || switchedOff.LFluxEnabled || switchedOff.DirectorDashboardEnabled);
+        Assert.Equal(3, switchedOff.Configuration?.SchemaVersion);
+        foreach (var _ in new[] { 403, 401 })
+        {
+            var refused = await client.GetLicenseAsync();
+            Assert.False(refused.RFluxEnabled || refused.LFluxEnabled || refused.DirectorDashboardEnabled);
+            Assert.Null(refused.Configuration);
+        }
+        var unreadable = await Assert.ThrowsAnyAsync<Exception>(() => client.GetLicenseAsync());
+        Assert.True(PlatformApiClient.LicenseConfigurationMayNowExist(unreadable));
+        var failed = await Assert.ThrowsAnyAsync<HttpRequestException>(() => client.GetLicenseAsync());
+        Assert.False(PlatformApiClient.LicenseConfigurationMayNowExist(failed));
+        Assert.All(server.Paths, path => Assert.Equal("/api/v1/devices/config", path));
+    }
+
+    [Fact]
+    public async Task LicenceAnswerAppliesTheViewOnlyPolicyAndKeepsProductsLocked()
+    {
+        using var server = new ConfigServer(
+            (200, "{\"schema_version\":3," + LockedProducts + ",\"operatorPolicy\":{\"mode\":\"shared\",\"actionsEnabled\":false,\"allowedOperatorIds\":[]}}"),
+            (200, "{\"items\":[],\"activeOperators\":[]}"));
+        using var form = new AppointmentsForm(() => server.Config, null);
+        Assert.NotEqual("Режим руководителя", Field<Label>(form, "_shiftLabel").Text);
+
+        await form.ReloadAsync();
+
+        Assert.Equal("Режим руководителя", Field<Label>(form, "_shiftLabel").Text);
+        Assert.Equal("Только просмотр — действия сотрудников отключены", Field<Label>(form, "_shiftStatus").Text);
+        Assert.Contains(All<Label>(Field<LFluxInboxControl>(form, "_lFluxInbox")),
+            label => label.Text == "Режим просмотра: ответы и изменение диалогов отключены");
+        var pages = All<ProductTabControl>(form).Single().TabPages.Cast<TabPage>().ToList();
+        Assert.Equal(2, pages.Count);
+        Assert.All(pages, page => Assert.Contains(All<Label>(page), label => label.Text.EndsWith("пока не подключён", StringComparison.Ordinal)));
+        Assert.Equal(["/api/v1/devices/config", "/api/v1/devices/operators"], server.Paths);
+    }
+
+    private static IEnumerable<T> All<T>(Control root) where T : Control =>
+        root.Controls.Cast<Control>().SelectMany(child => (child is T match ? [match] : Enumerable.Empty<T>()).Concat(All<T>(child)));
+
+    private static T Field<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+
+    private static void Invoke(object target, string name, params object?[] arguments) =>
+        target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, arguments);
+
+    /// <summary>Локальный сервер платформы на 127.0.0.1: отвечает заданными ответами по очереди.</summary>
+    private sealed class ConfigServer : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly Queue<(int Status, string Body)> _answers;
+
+        public ConfigServer(params (int Status, string Body)[] answers)
+        {
+            _answers = new Queue<(int, string)>(answers);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Config = new AppConfig { UpdateServerUrl = $"http://127.0.0.1:{port}", DeviceToken = "test-device-token" };
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Start();
+            _ = Task.Run(ServeAsync);
+        }
+
+        public AppConfig Config { get; }
+        public List<string> Paths { get; } = [];
+
+        private async Task ServeAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch { return; }
+                lock (Paths) Paths.Add(context.Request.Url!.AbsolutePath);
+                var (status, body) = _answers.Count > 0 ? _answers.Dequeue() : (404, "");
+                var bytes = Encoding.UTF8.GetBytes(body);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json; charset=utf-8";
+                context.Response.ContentLength64 = bytes.Length;
+                await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+}
