@@ -66,7 +66,8 @@ public sealed class StubServerContractTests(StubServer server) : IClassFixture<S
         var code = await server.IssuePairingCodeAsync("clinic-pair");
         var preview = await server.PreviewPairingAsync(code);
         var deviceToken = Guid.NewGuid().ToString("N");
-        var hash = string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(deviceToken)).Select(b => b.ToString("x2")));
+        static string Hash(string token) => string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(token)).Select(b => b.ToString("x2")));
+        var hash = Hash(deviceToken);
         var attempt = Guid.NewGuid();
 
         var first = await PlatformApiClient.ActivatePairingAsync(url, code, preview, "PC-1", "stable", attempt, hash);
@@ -76,11 +77,11 @@ public sealed class StubServerContractTests(StubServer server) : IClassFixture<S
             Assert.Empty((await device.GetLeadsAsync(0)).Items);
 
         var used = await Assert.ThrowsAsync<PlatformApiException>(() =>
-            PlatformApiClient.ActivatePairingAsync(url, code, preview, "PC-2", "stable", Guid.NewGuid(), hash.Replace(hash[0], hash[0] == 'a' ? 'b' : 'a')));
+            PlatformApiClient.ActivatePairingAsync(url, code, preview, "PC-2", "stable", Guid.NewGuid(), Hash("another-device")));
         Assert.Equal(409, used.StatusCode);
         var expired = await server.IssuePairingCodeAsync(expiresInMinutes: -1);
         var gone = await Assert.ThrowsAsync<PlatformApiException>(() =>
-            PlatformApiClient.ActivatePairingAsync(url, expired, preview, "PC-3", "stable", Guid.NewGuid(), hash));
+            PlatformApiClient.ActivatePairingAsync(url, expired, preview, "PC-3", "stable", Guid.NewGuid(), Hash("third-device")));
         Assert.Equal(410, gone.StatusCode);
     }
 }

@@ -120,7 +120,10 @@ public sealed class WorkspaceWindowTests
         using var form = new AppointmentsForm(() => server.Config, null);
         Assert.NotEqual("Режим руководителя", Field<Label>(form, "_shiftLabel").Text);
 
-        await form.ReloadAsync();
+        // Продолжения окна идут через очередь сообщений WinForms: крутим её, пока загрузка не кончится.
+        var reload = form.ReloadAsync();
+        while (!reload.IsCompleted) Application.DoEvents();
+        await reload;
 
         Assert.Equal("Режим руководителя", Field<Label>(form, "_shiftLabel").Text);
         Assert.Equal("Только просмотр — действия сотрудников отключены", Field<Label>(form, "_shiftStatus").Text);

@@ -67,34 +67,34 @@ public sealed class StubServer : IDisposable
     public Uri SiteUrl(string site) => new(BaseUrl, site.Trim('/') + "/");
 
     public async Task<string> IssueEnrollmentTokenAsync(string organizationCode = "clinic-1")
-        => Field(await PostAsync("stub/enrollment-tokens", Json(("organizationCode", organizationCode))), "token")!;
+        => Field(await PostAsync("stub/enrollment-tokens", Json(("organizationCode", organizationCode))).ConfigureAwait(false), "token")!;
 
     /// <summary>Код FM-XXXX-XXXX-XXXX; срок в минутах может быть отрицательным (просроченный код).</summary>
     public async Task<string> IssuePairingCodeAsync(string organizationCode = "clinic-1", string role = "workplace",
         string siteUrl = "https://clinic.example.test", int expiresInMinutes = 60, string products = "[\"rflux\",\"lflux\"]")
         => Field(await PostAsync("stub/pairing-codes", Json(("organizationCode", organizationCode), ("role", role), ("siteUrl", siteUrl),
-            ("expiresInMinutes", expiresInMinutes), ("products", new RawJson(products)), ("expectedEmployeeCount", 2))), "code")!;
+            ("expiresInMinutes", expiresInMinutes), ("products", new RawJson(products)), ("expectedEmployeeCount", 2))).ConfigureAwait(false), "code")!;
 
     /// <summary>Проверка кода, как её делает установщик; возвращает previewToken.</summary>
     public async Task<string> PreviewPairingAsync(string code)
         => Field(await PostAsync("api/v1/pairing/preview", Json(("code", code), ("platform", "windows"), ("architecture", "x64"),
-            ("machineName", "test"), ("setupVersion", "2.0.0"))), "previewToken")!;
+            ("machineName", "test"), ("setupVersion", "2.0.0"))).ConfigureAwait(false), "previewToken")!;
 
     public async Task<Guid> AddOperatorAsync(string name, string pin = "", string organizationCode = "clinic-1")
-        => Guid.Parse(Field(await PostAsync("stub/operators", Json(("organizationCode", organizationCode), ("name", name), ("pin", pin))), "id")!);
+        => Guid.Parse(Field(await PostAsync("stub/operators", Json(("organizationCode", organizationCode), ("name", name), ("pin", pin))).ConfigureAwait(false), "id")!);
 
     public async Task<long> SubmitLeadAsync(string patientName, string phone, string organizationCode = "clinic-1", string comment = "")
         => long.Parse(Field(await PostAsync("stub/leads", Json(("organizationCode", organizationCode), ("patientName", patientName),
-            ("phone", phone), ("comment", comment))), "id")!, CultureInfo.InvariantCulture);
+            ("phone", phone), ("comment", comment))).ConfigureAwait(false), "id")!, CultureInfo.InvariantCulture);
 
     /// <summary>Сообщение посетителя в чат LFlux; без conversationId открывается новый диалог.</summary>
     public async Task<Guid> WriteAsVisitorAsync(string text, Guid? conversationId = null, string name = "Посетитель", string organizationCode = "clinic-1")
         => Guid.Parse(Field(await PostAsync("stub/lflux/messages", Json(("organizationCode", organizationCode), ("conversationId", conversationId),
-            ("name", name), ("text", text))), "conversationId")!);
+            ("name", name), ("text", text))).ConfigureAwait(false), "conversationId")!);
 
     public async Task<long> AddSiteAppointmentAsync(string site, string patientName, string phone, string doctor = "", string appointmentAt = "")
         => long.Parse(Field(await PostAsync("stub/sites/appointments", Json(("site", site), ("patientName", patientName), ("phone", phone),
-            ("doctor", doctor), ("appointmentAt", appointmentAt))), "id")!, CultureInfo.InvariantCulture);
+            ("doctor", doctor), ("appointmentAt", appointmentAt))).ConfigureAwait(false), "id")!, CultureInfo.InvariantCulture);
 
     public Task SetSiteApiKeyAsync(string site, string apiKey, string siteName = "Сайт клиники")
         => SendAsync(HttpMethod.Put, "stub/sites/api-key", Json(("site", site), ("apiKey", apiKey), ("siteName", siteName)));
@@ -105,27 +105,27 @@ public sealed class StubServer : IDisposable
         using var content = new ByteArrayContent(zipBytes);
         content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
         using var response = await _http.PostAsync(new Uri(BaseUrl,
-            $"stub/updates?version={Uri.EscapeDataString(version)}&channel={Uri.EscapeDataString(channel)}&mandatory={(mandatory ? "true" : "false")}"), content);
-        return await ReadAsync(response);
+            $"stub/updates?version={Uri.EscapeDataString(version)}&channel={Uri.EscapeDataString(channel)}&mandatory={(mandatory ? "true" : "false")}"), content).ConfigureAwait(false);
+        return await ReadAsync(response).ConfigureAwait(false);
     }
 
     /// <summary>Открытый ключ подписи обновлений (PEM), тот же, что сервер отдаёт при регистрации.</summary>
-    public async Task<string> GetPublicKeyPemAsync() => await _http.GetStringAsync(new Uri(BaseUrl, "stub/public-key"));
+    public async Task<string> GetPublicKeyPemAsync() => await _http.GetStringAsync(new Uri(BaseUrl, "stub/public-key")).ConfigureAwait(false);
 
     public Task<string> PostAsync(string path, string json) => SendAsync(HttpMethod.Post, path, json);
 
-    public async Task<string> GetAsync(string path) => await ReadAsync(await _http.GetAsync(new Uri(BaseUrl, path)));
+    public async Task<string> GetAsync(string path) => await ReadAsync(await _http.GetAsync(new Uri(BaseUrl, path)).ConfigureAwait(false)).ConfigureAwait(false);
 
     private async Task<string> SendAsync(HttpMethod method, string path, string json)
     {
         using var request = new HttpRequestMessage(method, new Uri(BaseUrl, path)) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-        using var response = await _http.SendAsync(request);
-        return await ReadAsync(response);
+        using var response = await _http.SendAsync(request).ConfigureAwait(false);
+        return await ReadAsync(response).ConfigureAwait(false);
     }
 
     private static async Task<string> ReadAsync(HttpResponseMessage response)
     {
-        var body = await response.Content.ReadAsStringAsync();
+        var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException($"Заменитель-сервер: HTTP {(int)response.StatusCode} {body}");
         return body;
     }

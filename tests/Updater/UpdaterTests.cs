@@ -104,7 +104,7 @@ public sealed class UpdaterTests
         lock (FakeAgents)
         {
             if (FakeAgents.TryGetValue(ready, out var existing)) return existing;
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ralredex-fake-agent-" + Guid.NewGuid().ToString("N"), ready ? "ready" : "silent")).FullName;
+            var folder = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fake-agent", ready ? "ready" : "silent")).FullName;
             var path = Path.Combine(folder, "RalreDex.Agent.exe");
             var source = "class P { static void Main(string[] a) { int i = System.Array.IndexOf(a, \"--post-ready-file\");" +
                 (ready ? " if (i >= 0) System.IO.File.WriteAllText(a[i + 1], \"{\\\"state\\\":\\\"ready\\\",\\\"version\\\":\\\"2.1.0\\\",\\\"processId\\\":\" + System.Diagnostics.Process.GetCurrentProcess().Id + \"}\");" : "") +
@@ -139,19 +139,26 @@ public sealed class UpdaterTests
         public static async Task<Scenario> StartAsync(string newAgent)
         {
             var run = new Scenario();
+            try { await run.PrepareAsync(newAgent); }
+            catch { run.Dispose(); throw; }
+            return run;
+        }
+
+        private async Task PrepareAsync(string newAgent)
+        {
             var updaterBin = Path.GetDirectoryName(typeof(UpdateOptions).Assembly.Location)!;
             foreach (var dll in new[] { "BouncyCastle.Cryptography", "System.Text.Json", "System.Text.Encodings.Web", "System.Memory", "System.Buffers",
                          "System.Numerics.Vectors", "System.Runtime.CompilerServices.Unsafe", "System.Threading.Tasks.Extensions", "Microsoft.Bcl.AsyncInterfaces", "System.ValueTuple" })
-                File.Copy(Path.Combine(updaterBin, dll + ".dll"), Path.Combine(run.Install.Path, dll + ".dll"));
-            File.Copy(typeof(UpdateOptions).Assembly.Location, Path.Combine(run.RunFolder.Path, "RalreDex.Updater.exe"));
-            File.Copy(FakeAgent(ready: true), Path.Combine(run.Install.Path, "RalreDex.Agent.exe"));
-            File.WriteAllText(Path.Combine(run.Install.Path, "data.txt"), "old");
-            File.WriteAllText(Path.Combine(run.Install.Path, "kept.txt"), "kept");
+                File.Copy(Path.Combine(updaterBin, dll + ".dll"), Path.Combine(Install.Path, dll + ".dll"));
+            File.Copy(typeof(UpdateOptions).Assembly.Location, Path.Combine(RunFolder.Path, "RalreDex.Updater.exe"));
+            File.Copy(FakeAgent(ready: true), Path.Combine(Install.Path, "RalreDex.Agent.exe"));
+            File.WriteAllText(Path.Combine(Install.Path, "data.txt"), "old");
+            File.WriteAllText(Path.Combine(Install.Path, "kept.txt"), "kept");
 
-            var enrollment = await run.EnrollAsync();
-            File.WriteAllBytes(run.TokenFile, ProtectedData.Protect(
+            var enrollment = await EnrollAsync();
+            File.WriteAllBytes(TokenFile, ProtectedData.Protect(
                 Encoding.UTF8.GetBytes(StubServer.Field(enrollment, "deviceToken")!), null, DataProtectionScope.CurrentUser));
-            File.WriteAllText(run.PublicKeyFile, StubServer.Field(enrollment, "publicKeyPem"));
+            File.WriteAllText(PublicKeyFile, StubServer.Field(enrollment, "publicKeyPem"));
 
             using var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
@@ -160,8 +167,7 @@ public sealed class UpdaterTests
                 using (var data = new StreamWriter(archive.CreateEntry("data.txt").Open())) data.Write("new");
                 using (var added = new StreamWriter(archive.CreateEntry("Modules/New/new.txt").Open())) added.Write("added");
             }
-            await run._server.PublishUpdateAsync("2.1.0", zip.ToArray());
-            return run;
+            await _server.PublishUpdateAsync("2.1.0", zip.ToArray());
         }
 
         private async Task<string> EnrollAsync()
