@@ -9,6 +9,7 @@ ROOT=$PWD
 PARTS=(
   "Abstractions:001_RalreDexAgentExtensibility/RalreDex.Agent.Abstractions.csproj"
   "Statistics:003_RalreDexStatistics/RalreDex.Statistics.csproj"
+  "Agent:005_RalreDexAgent/RalreDex.Agent.csproj"
   "Updater:004_RalreDexUpdater/RalreDex.Updater.csproj"
   "OneC:006_RalreDexOneC/RalreDex.OneC.Module.csproj"
 )
