@@ -157,7 +157,7 @@ public sealed class StubServer : IDisposable
         return text.Append('"').ToString();
     }
 
-    private static string RepositoryRoot()
+    internal static string RepositoryRoot()
     {
         for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir is not null; dir = dir.Parent)
             if (File.Exists(Path.Combine(dir.FullName, "build.sh"))) return dir.FullName;

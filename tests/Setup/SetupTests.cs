@@ -61,7 +61,10 @@ public sealed class SetupTests
         try
         {
             foreach (var (name, value) in settings) Environment.SetEnvironmentVariable(name, value);
+            // Building a form installs the Windows Forms context, which has no message loop here.
+            var context = SynchronizationContext.Current;
             using var form = new SetupForm();
+            SynchronizationContext.SetSynchronizationContext(context);
             var result = await form.RunInstallationAsync(false, string.Empty, 30, false, CancellationToken.None);
             Assert.StartsWith(home.Path, SetupForm.InstallDirectory);
             Assert.True(File.Exists(Path.Combine(SetupForm.InstallDirectory, "RalreDex.Agent.exe")));
