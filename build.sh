@@ -12,6 +12,7 @@ PARTS=(
   "Agent:005_RalreDexAgent/RalreDex.Agent.csproj"
   "Updater:004_RalreDexUpdater/RalreDex.Updater.csproj"
   "OneC:006_RalreDexOneC/RalreDex.OneC.Module.csproj"
+  "Setup:002_RalreDexSetup/RalreDex.Setup.csproj"
 )
 
 install_prerequisites() {
@@ -70,7 +71,7 @@ run_tests() {
   local runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
   local log; log=$(mktemp)
   set +e
-  xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/bin/Release/RalreDex.Tests.dll -noshadow -parallel none 2>&1 | tee "$log"
+  timeout 1800 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/bin/Release/RalreDex.Tests.dll -noshadow -parallel none 2>&1 | tee "$log"
   set -e
   local total failed errors
   total=$(grep -oE 'Total: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)

@@ -361,9 +361,10 @@ internal sealed class SetupForm : Form
         using var process = StartAgent(installDirectory, "--configure-install-json-stdin-ack", redirect: true)
             ?? throw new AgentConfigurationException(-1, "Не удалось запустить RalreDex Agent для настройки. Повторите установку.", false);
         var errors = process.StandardError.ReadToEndAsync();
-        AgentConfigurationResult? result;
-        using (var input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)))
+        AgentConfigurationResult? result = null;
+        try
         {
+            using var input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false));
             await input.WriteLineAsync(requestLine);
             await input.FlushAsync();
             // Activation is network-bound (the agent allows 20 s per request), so the wait is longer.
@@ -375,13 +376,16 @@ internal sealed class SetupForm : Form
                 await input.FlushAsync();
             }
         }
-        await process.StandardOutput.ReadToEndAsync();
-        await errors;
-        if (!process.WaitForExit(40_000))
+        // A pipe the agent has already closed: its exit code below tells why.
+        catch (IOException) { }
+        var rest = process.StandardOutput.ReadToEndAsync();
+        if (!await Task.Run(() => process.WaitForExit(40_000)))
         {
             TryKill(process);
             throw new AgentConfigurationException(-1, "RalreDex Agent не завершил настройку вовремя. Повторите установку.", false);
         }
+        await rest;
+        await errors;
         if (process.ExitCode == 0 && result is not null && result.IsValid(requireProducts)) return result;
         var exitCode = process.ExitCode == 0 ? 22 : process.ExitCode;
         throw new AgentConfigurationException(exitCode, ExitCodeMessage(exitCode), exitCode == 22);
@@ -447,13 +451,14 @@ internal sealed class SetupForm : Form
             using (var input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)))
                 await input.WriteLineAsync(JsonSerializer.Serialize(new { apiUrl, pairingCode = canonicalCode }));
             var line = await ReadLineAsync(process, TimeSpan.FromSeconds(15), cancellationToken);
-            await process.StandardOutput.ReadToEndAsync();
-            await errors;
-            if (!process.WaitForExit(15_000))
+            var rest = process.StandardOutput.ReadToEndAsync();
+            if (!await Task.Run(() => process.WaitForExit(15_000)))
             {
                 TryKill(process);
                 return unavailable;
             }
+            await rest;
+            await errors;
             if (process.ExitCode == 23) return new PendingPreviewLookupResult(PendingPreviewLookupStatus.NotFound, new PairingPreview());
             if (process.ExitCode == 26) return new PendingPreviewLookupResult(PendingPreviewLookupStatus.Busy, new PairingPreview());
             if (process.ExitCode != 0 || line is null) return unavailable;

@@ -466,8 +466,10 @@ internal sealed class AppointmentsForm : Form
         }
 
         // Operators are loaded only when the license call above marked the platform connected.
-        // Otherwise the shift bar keeps its previous state.
-        if (_connectivity.Platform.State == ConnectionComponentState.Connected)
+        // Without a platform the shift bar gets its "after connecting" hint; otherwise it keeps
+        // its previous state.
+        if (_connectivity.Platform.State == ConnectionComponentState.Connected ||
+            !PlatformConnectionConfigured(_configProvider()))
         {
             await RefreshOperatorsAsync();
             if (!CanUseUi(lifetimeGeneration))
@@ -1576,12 +1578,14 @@ internal sealed class AppointmentsForm : Form
             : $"Найдено: {filtered.Count} из {_appointments.Count}";
         if (_grid.Rows.Count > 0)
         {
-            // A pending focus request takes priority. Otherwise the first row is selected, which
-            // also refreshes the details panel through SelectionChanged.
+            // A pending focus request takes priority. Otherwise the first row is selected. Rows.Add
+            // already selected the first row before its Tag was set, so SelectionChanged saw no
+            // appointment; the details panel is refreshed here.
             if (!SelectRequestedAppointment())
             {
                 _grid.Rows[0].Selected = true;
             }
+            ShowSelectedDetails();
         }
         else
         {

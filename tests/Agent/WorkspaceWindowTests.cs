@@ -117,12 +117,15 @@ public sealed class WorkspaceWindowTests
         using var server = new ConfigServer(
             (200, "{\"schema_version\":3," + LockedProducts + ",\"operatorPolicy\":{\"mode\":\"shared\",\"actionsEnabled\":false,\"allowedOperatorIds\":[]}}"),
             (200, "{\"items\":[],\"activeOperators\":[]}"));
+        // Продолжения окна идут через очередь сообщений WinForms этого потока: крутим её, пока загрузка не кончится.
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var form = new AppointmentsForm(() => server.Config, null);
         Assert.NotEqual("Режим руководителя", Field<Label>(form, "_shiftLabel").Text);
-
-        // Продолжения окна идут через очередь сообщений WinForms: крутим её, пока загрузка не кончится.
         var reload = form.ReloadAsync();
-        while (!reload.IsCompleted) Application.DoEvents();
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); !reload.IsCompleted && DateTime.UtcNow < deadline;) Application.DoEvents();
+        SynchronizationContext.SetSynchronizationContext(previous);
+        Assert.True(reload.IsCompleted);
         await reload;
 
         Assert.Equal("Режим руководителя", Field<Label>(form, "_shiftLabel").Text);
@@ -133,6 +136,24 @@ public sealed class WorkspaceWindowTests
         Assert.Equal(2, pages.Count);
         Assert.All(pages, page => Assert.Contains(All<Label>(page), label => label.Text.EndsWith("пока не подключён", StringComparison.Ordinal)));
         Assert.Equal(["/api/v1/devices/config", "/api/v1/devices/operators"], server.Paths);
+    }
+
+    [Fact]
+    public void WorkspaceListsLeadsWithTheirDetailsAndFiltersThem()
+    {
+        using var form = new AppointmentsForm(() => new AppConfig(), null);
+        // С окном таблицы Rows.Add сам выделяет первую строку — ещё без Tag, как в показанном окне.
+        _ = Field<DataGridView>(form, "_grid").Handle;
+        Field<List<Appointment>>(form, "_appointments").AddRange([
+            new Appointment { Id = 2, PatientName = "Сидорова Анна", Phone = "+7 900 444-55-66" },
+            new Appointment { Id = 1, PatientName = "Иванов Иван", Phone = "+7 900 111-22-33" }]);
+        Invoke(form, "RenderRows");
+        Assert.Equal("2 заявок", Field<Label>(form, "_countLabel").Text);
+        Assert.StartsWith("Заявка №2 · Сидорова Анна", Field<Label>(form, "_detailsTitle").Text);
+
+        Field<TextBox>(form, "_search").Text = "иванов";
+        Assert.Equal("Найдено: 1 из 2", Field<Label>(form, "_countLabel").Text);
+        Assert.StartsWith("Заявка №1 · Иванов Иван", Field<Label>(form, "_detailsTitle").Text);
     }
 
     private static IEnumerable<T> All<T>(Control root) where T : Control =>
