@@ -117,13 +117,15 @@ public sealed class WorkspaceWindowTests
         using var server = new ConfigServer(
             (200, "{\"schema_version\":3," + LockedProducts + ",\"operatorPolicy\":{\"mode\":\"shared\",\"actionsEnabled\":false,\"allowedOperatorIds\":[]}}"),
             (200, "{\"items\":[],\"activeOperators\":[]}"));
-        // Продолжения окна идут через очередь сообщений WinForms этого потока: крутим её, пока загрузка не кончится.
+        // Продолжения окна выполняет этот же поток из своей очереди (у контекста WinForms в Mono нет здесь цикла сообщений).
         var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var queue = new QueueContext();
         using var form = new AppointmentsForm(() => server.Config, null);
+        SynchronizationContext.SetSynchronizationContext(queue);
         Assert.NotEqual("Режим руководителя", Field<Label>(form, "_shiftLabel").Text);
         var reload = form.ReloadAsync();
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); !reload.IsCompleted && DateTime.UtcNow < deadline;) Application.DoEvents();
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); !reload.IsCompleted && DateTime.UtcNow < deadline;)
+            if (queue.Items.TryTake(out var item, 50)) item.Callback(item.State);
         SynchronizationContext.SetSynchronizationContext(previous);
         Assert.True(reload.IsCompleted);
         await reload;
@@ -154,6 +156,13 @@ public sealed class WorkspaceWindowTests
         Field<TextBox>(form, "_search").Text = "иванов";
         Assert.Equal("Найдено: 1 из 2", Field<Label>(form, "_countLabel").Text);
         Assert.StartsWith("Заявка №1 · Иванов Иван", Field<Label>(form, "_detailsTitle").Text);
+    }
+
+    private sealed class QueueContext : SynchronizationContext
+    {
+        public System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> Items { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => Items.Add((d, state));
     }
 
     private static IEnumerable<T> All<T>(Control root) where T : Control =>
