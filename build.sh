@@ -71,7 +71,13 @@ run_tests() {
   local runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
   local log; log=$(mktemp)
   set +e
-  timeout 1800 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/bin/Release/RalreDex.Tests.dll -noshadow -parallel none 2>&1 | tee "$log"
+  # Xvfb сам выбирает свободный дисплей (-displayfd) и называет его, когда готов.
+  local display_file; display_file=$(mktemp)
+  Xvfb -displayfd 3 -screen 0 1280x1024x24 -nolisten tcp 3>"$display_file" 2>/dev/null &
+  local xvfb=$!
+  for _ in $(seq 100); do [ -s "$display_file" ] && break; sleep 0.1; done
+  DISPLAY=":$(head -1 "$display_file")" timeout 1800 mono "$runner" tests/bin/Release/RalreDex.Tests.dll -noshadow -parallel none 2>&1 | tee "$log"
+  kill "$xvfb" 2>/dev/null
   set -e
   local total failed errors
   total=$(grep -oE 'Total: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)
