@@ -54,6 +54,8 @@ internal sealed class UpdateRun(UpdateOptions options)
             // old agent again.
             var backup = new UpdateBackup(options.InstallDirectory, Path.Combine(_workRoot, "backup"), []);
             Process? agent = null;
+            var stampPath = Path.Combine(StateDirectory, "last-successful.txt");
+            var previousStamp = File.Exists(stampPath) ? File.ReadAllText(stampPath) : null;
             try
             {
                 Backup(staged, backup);
@@ -63,6 +65,10 @@ internal sealed class UpdateRun(UpdateOptions options)
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     File.Copy(file.SourcePath, target, true);
                 }
+                // The restarted agent shows this time in its version line, so it is written before the
+                // start and put back on rollback.
+                Directory.CreateDirectory(StateDirectory);
+                File.WriteAllText(stampPath, DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
                 if (options.RestartAfterUpdate)
                 {
                     agent = StartAgent(options.PostReadyFile);
@@ -72,6 +78,8 @@ internal sealed class UpdateRun(UpdateOptions options)
             catch (Exception exception)
             {
                 var recovery = Rollback(backup, agent, exception);
+                if (previousStamp is null) File.Delete(stampPath);
+                else File.WriteAllText(stampPath, previousStamp);
                 keepWork = !recovery.FilesRestored;
                 TryWriteStatus(recovery.FilesRestored ? "rollback" : "error", version);
                 throw new UpdateRolledBackException(recovery.Message, recovery.FilesRestored,
@@ -83,8 +91,6 @@ internal sealed class UpdateRun(UpdateOptions options)
             }
 
             WriteStatus("installed", version);
-            File.WriteAllText(Path.Combine(StateDirectory, "last-successful.txt"),
-                DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture));
             if (options.PostReadyFile is not null) File.Delete(options.PostReadyFile);
         }
         finally
