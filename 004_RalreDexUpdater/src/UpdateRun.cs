@@ -137,12 +137,8 @@ internal sealed class UpdateRun(UpdateOptions options)
 
     private void Verify(byte[] package, UpdateManifest manifest)
     {
-        using (var sha = SHA256.Create())
-        {
-            var hash = string.Concat(sha.ComputeHash(package).Select(value => value.ToString("x2")));
-            if (!string.Equals(hash, manifest.PackageSha256?.Trim(), StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("Контрольная сумма пакета обновления не совпадает.");
-        }
+        if (!string.Equals(Convert.ToHexString(SHA256.HashData(package)), manifest.PackageSha256?.Trim(), StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("Контрольная сумма пакета обновления не совпадает.");
         using var reader = new StringReader(File.ReadAllText(options.PublicKeyFile));
         if (new PemReader(reader).ReadObject() is not AsymmetricKeyParameter { IsPrivate: false } key)
             throw new InvalidDataException("Файл ключа обновлений не содержит открытый ключ.");

@@ -112,18 +112,11 @@ internal sealed class ConfigStore
         if (canonicalCode == string.Empty) throw new ArgumentException("Неверный код подключения.", nameof(code));
         if (!TryLoadAttempt(out var stored) || !stored.Matches(canonicalCode, apiAuthority))
         {
-            var key = new byte[32];
-            var token = new byte[32];
-            using (var random = RandomNumberGenerator.Create())
-            {
-                random.GetBytes(key);
-                random.GetBytes(token);
-            }
             stored = new StoredPairingActivationAttempt
             {
-                DigestKey = Convert.ToBase64String(key),
+                DigestKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
                 ActivationAttemptId = Guid.NewGuid(),
-                DeviceToken = Hex(token)
+                DeviceToken = Hex(RandomNumberGenerator.GetBytes(32))
             };
             stored.CodeDigest = stored.Digest(canonicalCode);
             stored.ApiAuthorityDigest = stored.Digest(apiAuthority.ToLowerInvariant());
@@ -185,7 +178,7 @@ internal sealed class ConfigStore
         else run.DeleteValue(RunValueName, false);
     }
 
-    private static string Hex(byte[] bytes) => string.Concat(bytes.Select(value => value.ToString("x2")));
+    private static string Hex(byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();
 
     internal sealed class PairingActivationAttempt
     {
@@ -196,14 +189,7 @@ internal sealed class ConfigStore
         /// Lowercase hex SHA-256 of the token's UTF-8 bytes; the server registers it at activation
         /// and then accepts the token itself as Bearer.
         /// </summary>
-        public string DeviceTokenHash
-        {
-            get
-            {
-                using var sha = SHA256.Create();
-                return Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(DeviceToken)));
-            }
-        }
+        public string DeviceTokenHash => Hex(SHA256.HashData(Encoding.UTF8.GetBytes(DeviceToken)));
 
         public string PreviewToken { get; init; } = string.Empty;
         public PendingPairingAuthority? Authority { get; init; }
@@ -220,10 +206,7 @@ internal sealed class ConfigStore
         [JsonPropertyName("authority")] public PendingPairingAuthority? Authority { get; set; }
 
         public string Digest(string value)
-        {
-            using var hmac = new HMACSHA256(Convert.FromBase64String(DigestKey));
-            return Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes(value)));
-        }
+            => Hex(HMACSHA256.HashData(Convert.FromBase64String(DigestKey), Encoding.UTF8.GetBytes(value)));
 
         public bool Matches(string canonicalCode, string apiAuthority) =>
             CodeDigest == Digest(canonicalCode) && ApiAuthorityDigest == Digest(apiAuthority.ToLowerInvariant());
