@@ -608,7 +608,12 @@ internal sealed class AppointmentsForm : Form
         _productTabs.SuspendLayout();
         // Tabs are rebuilt from scratch each time. Order: RFlux (live or locked), free slots,
         // LFlux (live or locked), director. The previous selection is restored only if that exact
-        // page object is still present. Otherwise TabControl picks its own default.
+        // page object is still present. Otherwise TabControl picks its own default. The focus
+        // leaves the pages first: Mono's TabControl throws when a focused page is removed.
+        if (_productTabs.ContainsFocus)
+        {
+            _productTabs.Focus();
+        }
         _productTabs.TabPages.Clear();
         _productTabs.TabPages.Add(_rFluxEnabled ? _rFluxPage : _rFluxLockedPage);
         // Free slots are shown only in the Stom edition and only for non-director users, both by

@@ -141,6 +141,54 @@ public sealed class WorkspaceWindowTests
     }
 
     [Fact]
+    public async Task ShownWindowWithFocusInTheLiveRFluxPageSwitchesToTheLockedPageWhenThePlatformAnswers()
+    {
+        using var server = new StubServer();
+        var enrollment = await PlatformApiClient.EnrollAsync(server.BaseUrl.ToString(), "clinic-1", await server.IssueEnrollmentTokenAsync(), "stable");
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        // Платформа сначала недоступна: окно оставляет живую страницу RFlux.
+        var config = new AppConfig { UpdateServerUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}", DeviceToken = enrollment.DeviceToken };
+        probe.Stop();
+        var previous = SynchronizationContext.Current;
+        var queue = new QueueContext();
+        SynchronizationContext.SetSynchronizationContext(queue);
+        using var form = new AppointmentsForm(() => config, null);
+        var tabs = All<ProductTabControl>(form).Single();
+        void Pump(Func<bool> done)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); !done() && DateTime.UtcNow < deadline;)
+            {
+                Application.DoEvents();
+                if (queue.Items.TryTake(out var item, 20)) item.Callback(item.State);
+            }
+        }
+        try
+        {
+            form.Show();
+            Pump(() => Field<ConnectionOverview>(form, "_connectivity").Platform.State == ConnectionComponentState.Unavailable);
+            Field<TextBox>(form, "_search").Focus();
+            Pump(() => Field<TextBox>(form, "_search").Focused);
+            Assert.True(Field<TextBox>(form, "_search").Focused);
+
+            config.UpdateServerUrl = server.BaseUrl.ToString();
+            var reload = form.ReloadAsync();
+            Pump(() => reload.IsCompleted);
+            await reload;
+            form.Refresh();
+            Pump(() => queue.Items.Count == 0);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+
+        Assert.Equal(2, tabs.TabPages.Count);
+        Assert.Contains(All<Label>(tabs.SelectedTab!), label => label.Text == "RFlux пока не подключён");
+        Assert.Equal(ConnectionComponentState.Connected, Field<ConnectionOverview>(form, "_connectivity").Platform.State);
+    }
+
+    [Fact]
     public void WorkspaceListsLeadsWithTheirDetailsAndFiltersThem()
     {
         using var form = new AppointmentsForm(() => new AppConfig(), null);
