@@ -1,6 +1,6 @@
 // Заменитель: люди вокруг продукта — кабинет RalreDex (токены регистрации, коды подключения,
-// сотрудники, публикация обновлений), посетители сайта (заявки, чат LFlux, запись в окно Stom)
-// и администратор WordPress (ключ API плагина, записи на сайте). Только для тестов и ручных прогонов.
+// сотрудники, публикация обновлений) и администратор WordPress (ключ API плагина, записи на сайте).
+// Только для тестов и ручных прогонов.
 using System.Security.Cryptography;
 
 namespace RalreDex.StubServer;
@@ -14,9 +14,6 @@ internal static class AdminRoutes
     internal sealed record OperatorRequest(string? OrganizationCode, string? Name, string? Role, string? Pin);
     internal sealed record LeadRequest(string? OrganizationCode, string? Site, string? PatientName, string? Phone, string? Email, string? Doctor,
         string? AppointmentAt, string? Comment, string? SourceUrl, string? SourceTitle, string? SourceSection);
-    internal sealed record VisitorMessageRequest(string? OrganizationCode, Guid? ConversationId, string? Name, string? Contact, string? Text,
-        string? SiteName, string? SourceUrl, string? SourceTitle);
-    internal sealed record ReserveRequest(string? ClientName, string? ClientPhone, string? ClientMessage);
     internal sealed record SiteKeyRequest(string? Site, string? ApiKey, string? SiteName, string? CompanyName);
 
     static IResult Error(int status, string message) => PlatformRoutes.Error(status, message);
@@ -77,64 +74,6 @@ internal static class AdminRoutes
                 var op = new Operator { Name = body.Name.Trim(), Role = body.Role ?? "operator", Pin = body.Pin?.Trim() ?? "" };
                 s.Org(body.OrganizationCode).Operators.Add(op);
                 return Results.Json(op.View());
-            }
-        });
-
-        app.MapPost("/stub/leads", (LeadRequest body) =>
-        {
-            if (string.IsNullOrWhiteSpace(body.PatientName) || string.IsNullOrWhiteSpace(body.Phone)) return Error(400, "Укажите имя и телефон.");
-            lock (s.Gate)
-            {
-                var lead = NewLead(s.NextLeadId++, body);
-                s.Org(body.OrganizationCode).Leads.Add(lead);
-                return Results.Json(new { id = lead.Id });
-            }
-        });
-
-        app.MapPost("/stub/lflux/messages", (VisitorMessageRequest body) =>
-        {
-            if (string.IsNullOrWhiteSpace(body.Text)) return Error(400, "Пустое сообщение.");
-            lock (s.Gate)
-            {
-                var org = s.Org(body.OrganizationCode);
-                var conversation = body.ConversationId is { } id ? org.Conversations.FirstOrDefault(c => c.Id == id) : null;
-                if (body.ConversationId is not null && conversation is null) return Error(404, "Диалог не найден.");
-                if (conversation is null)
-                {
-                    conversation = new Conversation
-                    {
-                        SiteName = body.SiteName ?? "Сайт клиники",
-                        Name = body.Name ?? "Посетитель",
-                        Contact = body.Contact ?? "",
-                        SourceUrl = body.SourceUrl ?? "",
-                        SourceTitle = body.SourceTitle ?? ""
-                    };
-                    org.Conversations.Add(conversation);
-                }
-                var message = new ChatMessage(s.NextMessageId++, "visitor", body.Text.Trim(), DateTimeOffset.UtcNow, null);
-                conversation.Messages.Add(message);
-                conversation.Status = "waiting_operator";
-                conversation.UpdatedAt = message.CreatedAt;
-                return Results.Json(new { conversationId = conversation.Id, messageId = message.Id });
-            }
-        });
-
-        // Посетитель записывается в опубликованное окно Stom: окно занято, появляется заявка.
-        app.MapPost("/stub/stom/free-slots/{id:guid}/reserve", (Guid id, ReserveRequest body) =>
-        {
-            lock (s.Gate)
-            {
-                var org = s.Organizations.Values.FirstOrDefault(o => o.Slots.Any(x => x.Id == id));
-                var slot = org?.Slots.First(x => x.Id == id);
-                if (org is null || slot is null) return Error(404, "Свободное окно не найдено.");
-                if (slot.Status != "published") return Error(409, "Окно уже занято.");
-                var lead = NewLead(s.NextLeadId++, new LeadRequest(org.Code, null, body.ClientName, body.ClientPhone, null, slot.DoctorName,
-                    slot.StartAt.ToString("O"), body.ClientMessage, null, "Свободные окна", "stom"));
-                org.Leads.Add(lead);
-                var now = DateTimeOffset.UtcNow;
-                (slot.Status, slot.ReservationLeadId, slot.ReservedAt, slot.RequestedAt, slot.UpdatedAt) = ("reserved", lead.Id, now, now, now);
-                (slot.ClientName, slot.ClientPhone, slot.ClientMessage) = (lead.PatientName, lead.Phone, lead.Comment);
-                return Results.Json(slot);
             }
         });
 

@@ -1,5 +1,5 @@
-// Заменитель: данные платформы RalreDex (организации, устройства, заявки, чаты LFlux, окна Stom,
-// обновления) и сайтов WordPress с плагином RalreDex. Всё живёт в памяти одного процесса.
+// Заменитель: данные платформы RalreDex (организации, устройства, обновления)
+// и сайтов WordPress с плагином RalreDex. Всё живёт в памяти одного процесса.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -18,8 +18,6 @@ internal sealed class StubState
     public readonly Dictionary<string, Device> DevicesByTokenHash = new(StringComparer.Ordinal);
     public readonly Dictionary<string, Site> Sites = new(StringComparer.OrdinalIgnoreCase);
     public readonly List<UpdateRelease> Updates = new();
-    public long NextLeadId = 1;
-    public long NextMessageId = 1;
     public long NextSiteAppointmentId = 1;
 
     public string PublicKeyPem => UpdateKey.ExportSubjectPublicKeyInfoPem();
@@ -62,11 +60,6 @@ internal sealed class Organization
     public string Name { get; set; } = "Клиника «Тест»";
     public string CompanyName { get; set; } = "ООО «Тестовая клиника»";
     public List<Operator> Operators { get; } = new();
-    public List<Lead> Leads { get; } = new();
-    public List<Conversation> Conversations { get; } = new();
-    public List<StomSlot> Slots { get; } = new();
-    // Аренды показа уведомлений: ключ "kind:itemId".
-    public Dictionary<string, NotificationLease> Leases { get; } = new(StringComparer.Ordinal);
 }
 
 internal sealed class EnrollmentToken
@@ -130,7 +123,7 @@ internal sealed class Operator
 internal sealed record OperatorView(Guid Id, string Name, string Role, bool PinRequired);
 
 /// <summary>
-/// Заявка RFlux на платформе или запись на сайте WordPress (одна форма для обоих потоков).
+/// Запись к врачу на сайте WordPress.
 /// </summary>
 internal sealed class Lead
 {
@@ -147,70 +140,6 @@ internal sealed class Lead
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
     public string Status { get; set; } = "";
     public Guid? OperatorId { get; set; }
-    public DateTimeOffset? AcceptedAt { get; set; }
-}
-
-internal sealed class Conversation
-{
-    public Guid Id { get; init; } = Guid.NewGuid();
-    public Guid ConnectorId { get; init; } = Guid.NewGuid();
-    public string SiteName { get; init; } = "";
-    public string Name { get; init; } = "";
-    public string Contact { get; init; } = "";
-    public string SourceUrl { get; init; } = "";
-    public string SourceTitle { get; init; } = "";
-    public string Status { get; set; } = "waiting_operator";
-    public Guid? OperatorId { get; set; }
-    public Guid? DeviceId { get; set; }
-    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset? FirstResponseAt { get; set; }
-    public long LastReadMessageId { get; set; }
-    public List<ChatMessage> Messages { get; } = new();
-}
-
-internal sealed record ChatMessage(long Id, string Sender, string Text, DateTimeOffset CreatedAt, string? OperatorName);
-
-internal sealed class NotificationLease
-{
-    public Guid LeaseId { get; set; }
-    public Guid DeviceId { get; set; }
-    public DateTimeOffset ExpiresAt { get; set; }
-    public bool Delivered { get; set; }
-}
-
-/// <summary>
-/// Свободное окно Stom; свойства названы так же, как поля JSON у агента (StomModels.cs).
-/// </summary>
-internal sealed class StomSlot
-{
-    public Guid Id { get; init; } = Guid.NewGuid();
-    public Guid? ConnectorId { get; set; }
-    public DateTimeOffset StartAt { get; set; }
-    public DateTimeOffset EndAt { get; set; }
-    public long? ReservationLeadId { get; set; }
-    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset? PublishedAt { get; set; }
-    public string SiteName { get; set; } = "";
-    public string DoctorName { get; set; } = "";
-    public string Specialty { get; set; } = "";
-    public string ServiceName { get; set; } = "";
-    public string BranchName { get; set; } = "";
-    public string Note { get; set; } = "";
-    public string Status { get; set; } = "draft";
-    public DateTimeOffset? ReservedAt { get; set; }
-    public string ClientName { get; set; } = "";
-    public string ClientPhone { get; set; } = "";
-    public string ClientMessage { get; set; } = "";
-    public DateTimeOffset? RequestedAt { get; set; }
-    public OperatorView? CallbackOperator { get; set; }
-    public DateTimeOffset? CallbackClaimedAt { get; set; }
-    public DateTimeOffset? CallbackCompletedAt { get; set; }
-    public OperatorView? ConfirmedBy { get; set; }
-    public DateTimeOffset? ConfirmedAt { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore] public int Reopened { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore] public DateTimeOffset? CancelledAt { get; set; }
 }
 
 internal sealed class Site

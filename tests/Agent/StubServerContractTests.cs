@@ -55,7 +55,7 @@ public sealed class StubServerContractTests(StubServer server) : IClassFixture<S
             Assert.False(license.RFluxEnabled || license.LFluxEnabled || license.DirectorDashboardEnabled);
         }
         using var stranger = new PlatformApiClient(new AppConfig { UpdateServerUrl = url, DeviceToken = "not-a-device-token" });
-        var refused = await Assert.ThrowsAsync<PlatformApiException>(() => stranger.GetLeadsAsync(0));
+        var refused = await Assert.ThrowsAsync<PlatformApiException>(() => stranger.GetOperatorsAsync());
         Assert.Equal(401, refused.StatusCode);
     }
 
@@ -74,7 +74,7 @@ public sealed class StubServerContractTests(StubServer server) : IClassFixture<S
         var retry = await PlatformApiClient.ActivatePairingAsync(url, code, "", "PC-1", "stable", attempt, hash);
         Assert.Equal(first.Enrollment.DeviceId, retry.Enrollment.DeviceId);
         using (var device = new PlatformApiClient(new AppConfig { UpdateServerUrl = url, DeviceToken = deviceToken }))
-            Assert.Empty((await device.GetLeadsAsync(0)).Items);
+            Assert.Empty((await device.GetOperatorsAsync()).Items);
 
         var used = await Assert.ThrowsAsync<PlatformApiException>(() =>
             PlatformApiClient.ActivatePairingAsync(url, code, preview, "PC-2", "stable", Guid.NewGuid(), Hash("another-device")));

@@ -80,18 +80,6 @@ public sealed class StubServer : IDisposable
         => Field(await PostAsync("api/v1/pairing/preview", Json(("code", code), ("platform", "windows"), ("architecture", "x64"),
             ("machineName", "test"), ("setupVersion", "2.0.0"))).ConfigureAwait(false), "previewToken")!;
 
-    public async Task<Guid> AddOperatorAsync(string name, string pin = "", string organizationCode = "clinic-1")
-        => Guid.Parse(Field(await PostAsync("stub/operators", Json(("organizationCode", organizationCode), ("name", name), ("pin", pin))).ConfigureAwait(false), "id")!);
-
-    public async Task<long> SubmitLeadAsync(string patientName, string phone, string organizationCode = "clinic-1", string comment = "")
-        => long.Parse(Field(await PostAsync("stub/leads", Json(("organizationCode", organizationCode), ("patientName", patientName),
-            ("phone", phone), ("comment", comment))).ConfigureAwait(false), "id")!, CultureInfo.InvariantCulture);
-
-    /// <summary>Сообщение посетителя в чат LFlux; без conversationId открывается новый диалог.</summary>
-    public async Task<Guid> WriteAsVisitorAsync(string text, Guid? conversationId = null, string name = "Посетитель", string organizationCode = "clinic-1")
-        => Guid.Parse(Field(await PostAsync("stub/lflux/messages", Json(("organizationCode", organizationCode), ("conversationId", conversationId),
-            ("name", name), ("text", text))).ConfigureAwait(false), "conversationId")!);
-
     public async Task<long> AddSiteAppointmentAsync(string site, string patientName, string phone, string doctor = "", string appointmentAt = "")
         => long.Parse(Field(await PostAsync("stub/sites/appointments", Json(("site", site), ("patientName", patientName), ("phone", phone),
             ("doctor", doctor), ("appointmentAt", appointmentAt))).ConfigureAwait(false), "id")!, CultureInfo.InvariantCulture);
