@@ -152,19 +152,22 @@ public sealed class WorkspaceWindowTests
         probe.Stop();
         var previous = SynchronizationContext.Current;
         var queue = new QueueContext();
-        SynchronizationContext.SetSynchronizationContext(queue);
         using var form = new AppointmentsForm(() => config, null);
         var tabs = All<ProductTabControl>(form).Single();
+        // Конструктор элементов Mono ставит свой контекст, чья очередь привязана к потоку первой формы; продолжения окна
+        // идут в очередь этого теста, сообщения окна — через DoEvents.
         void Pump(Func<bool> done)
         {
             for (var deadline = DateTime.UtcNow.AddSeconds(60); !done() && DateTime.UtcNow < deadline;)
             {
+                SynchronizationContext.SetSynchronizationContext(queue);
                 Application.DoEvents();
                 if (queue.Items.TryTake(out var item, 20)) item.Callback(item.State);
             }
         }
         try
         {
+            SynchronizationContext.SetSynchronizationContext(queue);
             form.Show();
             Pump(() => Field<ConnectionOverview>(form, "_connectivity").Platform.State == ConnectionComponentState.Unavailable);
             Field<TextBox>(form, "_search").Focus();
