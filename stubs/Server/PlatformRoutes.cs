@@ -1,7 +1,6 @@
 // Заменитель: API платформы RalreDex (регистрация, подключение по коду, устройства, сотрудники, обновления агента) —
 // пути и поля как у агента (005 PlatformApiClient.cs) и установщика (002 PairingApiClient.cs).
 // Лицензия здесь всегда не выдана: продукты RFlux, LFlux и панель директора выключены.
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace RalreDex.StubServer;
@@ -262,7 +261,7 @@ internal static class PlatformRoutes
         return new { items = page.Select(view), lastId = page.LastOrDefault()?.Id ?? Math.Max(0, afterId), hasMore, isRecent = false };
     }
 
-    internal static object LeadView(Lead l, Organization? org, Device? device, string adminUrl) => new
+    internal static object LeadView(Lead l, string adminUrl) => new
     {
         id = l.Id,
         patientName = l.PatientName,
@@ -274,8 +273,6 @@ internal static class PlatformRoutes
         adminUrl,
         createdAt = l.CreatedAt.ToString("O"),
         status = l.Status,
-        assignedOperator = org?.Operators.FirstOrDefault(o => o.Id == l.OperatorId)?.View(),
-        assignedToCurrentOperator = device is not null && l.OperatorId is { } id && device.ActiveOperators.Contains(id),
         sourceUrl = l.SourceUrl,
         sourceTitle = l.SourceTitle,
         sourceSection = l.SourceSection

@@ -41,7 +41,7 @@ internal static class SitePluginRoutes
                 long.TryParse(query["after_id"], out var afterId);
                 var limit = int.TryParse(query["limit"], out var parsed) ? parsed : 500;
                 return Results.Json(PlatformRoutes.Feed(site.Appointments, afterId, query["newest"] == "1", limit,
-                    a => PlatformRoutes.LeadView(a, null, null, $"{siteBase}wp-admin/post.php?post={a.Id}&action=edit")));
+                    a => PlatformRoutes.LeadView(a, $"{siteBase}wp-admin/post.php?post={a.Id}&action=edit")));
             case "client-config":
                 return Results.Json(new
                 {

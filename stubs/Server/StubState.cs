@@ -139,7 +139,6 @@ internal sealed class Lead
     public string? SourceSection { get; init; }
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
     public string Status { get; set; } = "";
-    public Guid? OperatorId { get; set; }
 }
 
 internal sealed class Site
