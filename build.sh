@@ -73,9 +73,10 @@ run_tests() {
   set +e
   # Xvfb сам выбирает свободный дисплей (-displayfd) и называет его, когда готов.
   local display_file; display_file=$(mktemp)
-  Xvfb -displayfd 3 -screen 0 1280x1024x24 -nolisten tcp 3>"$display_file" 2>/dev/null &
+  Xvfb -displayfd 3 -screen 0 1280x1024x24 -nolisten tcp 3>"$display_file" 2>"$log.xvfb" &
   local xvfb=$!
-  for _ in $(seq 100); do [ -s "$display_file" ] && break; sleep 0.1; done
+  for _ in $(seq 600); do [ -s "$display_file" ] && break; sleep 0.1; done
+  [ -s "$display_file" ] || { kill "$xvfb" 2>/dev/null; echo "Xvfb не назвал дисплей за минуту, тесты не запущены; его вывод: $log.xvfb"; return 1; }
   DISPLAY=":$(head -1 "$display_file")" timeout 1800 mono "$runner" tests/bin/Release/RalreDex.Tests.dll -noshadow -parallel none 2>&1 | tee "$log"
   kill "$xvfb" 2>/dev/null
   set -e

@@ -609,8 +609,9 @@ internal sealed class AppointmentsForm : Form
         // Tabs are rebuilt from scratch each time. Order: RFlux (live or locked), free slots,
         // LFlux (live or locked), director. The previous selection is restored only if that exact
         // page object is still present. Otherwise TabControl picks its own default. The focus
-        // leaves the pages first: Mono's TabControl throws when a focused page is removed.
-        if (_productTabs.ContainsFocus)
+        // leaves the pages first: Mono's TabControl throws when the page holding the window's
+        // active control is removed, whether or not the keyboard focus is there.
+        if (_productTabs.ContainsFocus || _productTabs.Contains(ActiveControl))
         {
             _productTabs.Focus();
         }

@@ -141,7 +141,7 @@ public sealed class WorkspaceWindowTests
     }
 
     [Fact]
-    public async Task ShownWindowWithFocusInTheLiveRFluxPageSwitchesToTheLockedPageWhenThePlatformAnswers()
+    public async Task ShownWindowWhoseActiveControlIsInTheLiveRFluxPageSwitchesToTheLockedPageWhenThePlatformAnswers()
     {
         using var server = new StubServer();
         var enrollment = await PlatformApiClient.EnrollAsync(server.BaseUrl.ToString(), "clinic-1", await server.IssueEnrollmentTokenAsync(), "stable");
@@ -153,6 +153,7 @@ public sealed class WorkspaceWindowTests
         var previous = SynchronizationContext.Current;
         var queue = new QueueContext();
         using var form = new AppointmentsForm(() => config, null);
+        using var other = new Form();
         var tabs = All<ProductTabControl>(form).Single();
         // Конструктор элементов Mono ставит свой контекст, чья очередь привязана к потоку первой формы; продолжения окна
         // идут в очередь этого теста, сообщения окна — через DoEvents.
@@ -170,9 +171,16 @@ public sealed class WorkspaceWindowTests
             SynchronizationContext.SetSynchronizationContext(queue);
             form.Show();
             Pump(() => Field<ConnectionOverview>(form, "_connectivity").Platform.State == ConnectionComponentState.Unavailable);
-            Field<TextBox>(form, "_search").Focus();
-            Pump(() => Field<TextBox>(form, "_search").Focused);
-            Assert.True(Field<TextBox>(form, "_search").Focused);
+            // «Обновить» нажата, потом пользователь ушёл в другое окно: активным элементом окна остаётся кнопка в странице,
+            // фокуса клавиатуры в страницах нет.
+            var refresh = Field<Button>(form, "_refreshButton");
+            refresh.Focus();
+            refresh.PerformClick();
+            other.Show();
+            other.Activate();
+            Pump(() => !tabs.ContainsFocus);
+            Assert.Same(refresh, form.ActiveControl);
+            Assert.False(tabs.ContainsFocus);
 
             config.UpdateServerUrl = server.BaseUrl.ToString();
             var reload = form.ReloadAsync();
