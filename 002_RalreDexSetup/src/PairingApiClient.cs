@@ -52,8 +52,9 @@ internal sealed class PairingApiClient : IDisposable
     {
         var payload = new string((value ?? string.Empty).Trim().ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
         // An optional "FM" prefix is dropped before counting, so both "FM-2345-6789-ABCD" and
-        // "234567 89ABCD" normalize to the same code.
-        if (payload.StartsWith("FM", StringComparison.Ordinal)) payload = payload[2..];
+        // "234567 89ABCD" normalize to the same code. Only a 14-character payload carries the prefix,
+        // so a 12-character code that begins with FM stays whole.
+        if (payload.Length == 14 && payload.StartsWith("FM", StringComparison.Ordinal)) payload = payload[2..];
         // Exactly 12 characters from the alphabet, which omits 0, 1, I, L, O; "FM-1111-1111-1111"
         // is rejected because 1 is absent.
         if (payload.Length != 12 || payload.Any(static character => !Alphabet.Contains(character)))

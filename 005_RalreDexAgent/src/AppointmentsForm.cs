@@ -548,6 +548,7 @@ internal sealed class AppointmentsForm : Form
         {
             _connectivity.ObservedAt = DateTimeOffset.Now;
             _connectivity.Platform = ConnectionComponentStatus.FromException(exception);
+            SetConnectivityState(_connectivity);
 
             // Failure policy for the license call. Worked cases: first load with preserveOnFailure
             // false and no prior license gives loadDefaults, so both tabs show. A timer refresh
@@ -1394,6 +1395,9 @@ internal sealed class AppointmentsForm : Form
             _appointmentToSelect = item.Id;
             await RefreshAppointmentsAsync();
         }
+        catch (OperationCanceledException) when (!CanUseUi(_lifetimeGeneration))
+        {
+        }
         catch (Exception exception)
         {
             MessageBox.Show(
@@ -1405,7 +1409,10 @@ internal sealed class AppointmentsForm : Form
         finally
         {
             _changingLead = false;
-            ShowSelectedDetails();
+            if (CanUseUi(_lifetimeGeneration))
+            {
+                ShowSelectedDetails();
+            }
         }
     }
 
@@ -1445,6 +1452,9 @@ internal sealed class AppointmentsForm : Form
             _appointmentToSelect = item.Id;
             await RefreshAppointmentsAsync();
         }
+        catch (OperationCanceledException) when (!CanUseUi(_lifetimeGeneration))
+        {
+        }
         catch (Exception exception)
         {
             MessageBox.Show(
@@ -1456,7 +1466,10 @@ internal sealed class AppointmentsForm : Form
         finally
         {
             _changingLead = false;
-            ShowSelectedDetails();
+            if (CanUseUi(_lifetimeGeneration))
+            {
+                ShowSelectedDetails();
+            }
         }
     }
 

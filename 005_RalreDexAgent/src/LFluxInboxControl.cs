@@ -451,7 +451,11 @@ internal sealed class LFluxInboxControl : UserControl
                 // offlineConversations.Count > 0 was checked above, so index 0 exists.
                 if (selected < 0) selected = 0;
                 _conversationList.SelectedIndex = selected;
+                // As online, a changed selection first clears the previous thread; the view stays a
+                // local copy.
+                if (_selectedConversationId != _conversations[selected].Id) InvalidateThreadForSelection(_conversations[selected].Id);
                 _selectedConversationId = _conversations[selected].Id;
+                _isLocalThreadCopy = true;
                 _suppressSelection = false;
                 _operatorStatus.Text = "Нет связи · локальная копия";
                 _operatorStatus.ForeColor = Color.DarkOrange;
@@ -646,7 +650,8 @@ internal sealed class LFluxInboxControl : UserControl
     {
         if (_messages.IsDisposed) return;
         _messages.SuspendLayout();
-        _messages.Controls.Clear();
+        // The previous rows are disposed, not only removed, so their window handles are released.
+        while (_messages.Controls.Count > 0) _messages.Controls[0].Dispose();
         if (_currentThread is null || _currentThread.Messages.Count == 0)
         {
             _messages.Controls.Add(new Label

@@ -1568,6 +1568,8 @@ internal sealed class LocalStorageService : IDisposable
                         vacuum.CommandText = "VACUUM";
                         vacuum.ExecuteNonQuery();
                         // The purge is not a new snapshot: CreateBackupIfDue judges the age by this time.
+                        // The connection is closed first, because its closing checkpoint writes the file.
+                        connection.Close();
                         File.SetLastWriteTimeUtc(backup, snapshotWrittenUtc);
                     }
                     catch (Exception ex)

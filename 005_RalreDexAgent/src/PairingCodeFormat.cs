@@ -15,7 +15,8 @@ internal static class PairingCodeFormat
                 .Where(char.IsLetterOrDigit)
                 .ToArray());
         // An optional FM prefix is removed once; "FM2345..." and "2345..." give the same result.
-        if (normalized.StartsWith("FM", StringComparison.Ordinal))
+        // Only a 14-character input carries it, so a 12-character code that begins with FM stays whole.
+        if (normalized.Length == 14 && normalized.StartsWith("FM", StringComparison.Ordinal))
             normalized = normalized[2..];
         // Example: " fm 2345-6789-abcd " becomes "23456789ABCD", formatted as "FM-2345-6789-ABCD".
         // Characters outside Alphabet, such as 0, 1 and I, are rejected.

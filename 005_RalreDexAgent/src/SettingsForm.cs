@@ -393,8 +393,9 @@ internal sealed class SettingsForm : Form
             Result.UpdateServerUrl = serverUri.ToString().TrimEnd('/');
             Result.OrganizationCode = organization;
             // The channel stored is the one the server returned, which may differ from the one
-            // picked in the combo box.
+            // picked in the combo box; the combo box then shows it, so Save keeps it.
             Result.UpdateChannel = response.Channel;
+            _updateChannel.SelectedItem = response.Channel;
             Result.DeviceId = response.DeviceId.ToString();
             Result.DeviceToken = response.DeviceToken;
             Result.UpdatePublicKeyPem = response.PublicKeyPem;

@@ -451,6 +451,12 @@ internal sealed partial class StomFreeSlotsControl : UserControl
 
         if (!TryBeginOperation("Публикуем окно…", lifetimeGeneration))
         {
+            // A timer refresh may have started while a dialog was open; the operator is told that
+            // the action was not recorded.
+            if (_busy && CanUseUi(lifetimeGeneration))
+            {
+                ShowOperationError("Список свободных окон ещё обновлялся, действие не записано. Повторите его.");
+            }
             return;
         }
 
@@ -524,6 +530,10 @@ internal sealed partial class StomFreeSlotsControl : UserControl
         var lifetimeGeneration = _lifetimeGeneration;
         if (!TryBeginOperation("Снимаем окно с публикации…", lifetimeGeneration))
         {
+            if (_busy && CanUseUi(lifetimeGeneration))
+            {
+                ShowOperationError("Список свободных окон ещё обновлялся, действие не записано. Повторите его.");
+            }
             return;
         }
 
@@ -636,6 +646,10 @@ internal sealed partial class StomFreeSlotsControl : UserControl
         var lifetimeGeneration = _lifetimeGeneration;
         if (!TryBeginOperation("Фиксируем действие администратора…", lifetimeGeneration))
         {
+            if (_busy && CanUseUi(lifetimeGeneration))
+            {
+                ShowOperationError("Список свободных окон ещё обновлялся, действие не записано. Повторите его.");
+            }
             return;
         }
 
