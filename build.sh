@@ -7,12 +7,12 @@ ROOT=$PWD
 
 # Части, которые собираются сейчас (имя для тестов и путь к проекту).
 PARTS=(
-  "Abstractions:001_RalreDexAgentExtensibility/RalreDex.Agent.Abstractions.csproj"
-  "Statistics:003_RalreDexStatistics/RalreDex.Statistics.csproj"
-  "Agent:005_RalreDexAgent/RalreDex.Agent.csproj"
-  "Updater:004_RalreDexUpdater/RalreDex.Updater.csproj"
-  "OneC:006_RalreDexOneC/RalreDex.OneC.Module.csproj"
-  "Setup:002_RalreDexSetup/RalreDex.Setup.csproj"
+  "Abstractions:RalreDex.Agent.Abstractions/RalreDex.Agent.Abstractions.csproj"
+  "Statistics:RalreDex.Statistics/RalreDex.Statistics.csproj"
+  "Agent:RalreDex.Agent/RalreDex.Agent.csproj"
+  "Updater:RalreDex.Updater/RalreDex.Updater.csproj"
+  "OneC:RalreDex.OneC.Module/RalreDex.OneC.Module.csproj"
+  "Setup:RalreDex.Setup/RalreDex.Setup.csproj"
 )
 
 install_prerequisites() {
@@ -61,7 +61,7 @@ with zipfile.ZipFile(target, "w", zipfile.ZIP_DEFLATED) as archive:
             path = os.path.join(folder, name)
             archive.write(path, os.path.relpath(path, root).replace(os.sep, "/"))
 PY
-  dotnet build 002_RalreDexSetup/RalreDex.Setup.csproj -c Release -nologo -v q -clp:ErrorsOnly
+  dotnet build RalreDex.Setup/RalreDex.Setup.csproj -c Release -nologo -v q -clp:ErrorsOnly
 }
 
 run_tests() {
