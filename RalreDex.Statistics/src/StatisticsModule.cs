@@ -2,7 +2,7 @@ using RalreDex.Agent.Extensibility;
 
 namespace RalreDex.Statistics;
 
-public sealed partial class StatisticsModule : IRalreDexModule, IDisposable
+public sealed class StatisticsModule : IRalreDexModule, IDisposable
 {
     private static readonly IReadOnlyCollection<ModuleCommand> ModuleCommands = [new ModuleCommand("show-total", "Показать статистику"), new ModuleCommand("reset-total", "Сбросить счётчик")];
     private readonly object _stateLock = new();
