@@ -33,7 +33,7 @@ internal sealed class PairingApiClient : IDisposable
         uri.IsLoopback && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) ? uri.GetLeftPart(UriPartial.Authority) : null;
 
     /// <summary>
-    /// The agent activates pairing codes only at its canonical host (005 PlatformApiClient), or at
+    /// The agent activates pairing codes only at its canonical host (PlatformApiClient in RalreDex.Agent), or at
     /// the loopback server above in its test-data mode.
     /// </summary>
     public static string AgentApiUrl => LoopbackApiUrl ?? "https://api.agent-platform.example";
