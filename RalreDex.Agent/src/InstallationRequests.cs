@@ -65,10 +65,10 @@ internal sealed class PendingPairingAuthority
     /// </summary>
     public bool IsValid()
     {
-        var supportedRole = Bounded(Organization, 1, 200) && Bounded(CompanyName, 0, 200) && Bounded(SiteName, 1, 200) &&
+        var basicFieldsValid = Bounded(Organization, 1, 200) && Bounded(CompanyName, 0, 200) && Bounded(SiteName, 1, 200) &&
             Uri.TryCreate(SiteUrl, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps &&
             Role is "workplace" or "director" && WorkplaceMode is "personal" or "shared" or "os-profiles";
-        return supportedRole && !(Role == "director" && WorkplaceMode != "personal") && Bounded(Label, 0, 200) &&
+        return basicFieldsValid && !(Role == "director" && WorkplaceMode != "personal") && Bounded(Label, 0, 200) &&
             Bounded(ProfileLabel, 0, 200) && ExpectedEmployeeCount is >= 1 and <= 50 && Products is not null &&
             Products.Count is >= 1 and <= 16 && Products.All(product => !string.IsNullOrWhiteSpace(product) && product.Trim().Length <= 100) &&
             ExpiresAt > DateTimeOffset.UtcNow;

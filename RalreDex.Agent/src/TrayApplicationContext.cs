@@ -123,7 +123,7 @@ sealed class TrayApplicationContext : ApplicationContext
             await CheckForUpdatesAsync(UpdateCheckKind.Periodic);
         ApplyTimerInterval();
 
-        var startedInBrowserOrWordPress =
+        var startedInBackground =
             Environment.GetCommandLineArgs().Any(
                 arg => arg.Equals("--background", StringComparison.OrdinalIgnoreCase)
             );
@@ -142,7 +142,7 @@ sealed class TrayApplicationContext : ApplicationContext
 
         _timer.Start();
         StartUpdateSchedule();
-        _ = PollAsync(!startedInBrowserOrWordPress);
+        _ = PollAsync(!startedInBackground);
         if (startedForAppointments)
         {
             ShowAppointments();
@@ -1247,13 +1247,13 @@ sealed class TrayApplicationContext : ApplicationContext
                 // A mandatory update shows a blocking dialog only on a manual check or while the
                 // appointments window is visible. Otherwise it shows a balloon and waits 3 s
                 // before launching, so staff can see the warning.
-                var rflux = _appointmentsForm is not null &&
+                var appointmentsWindowVisible = _appointmentsForm is not null &&
                     !_appointmentsForm.IsDisposed && _appointmentsForm.Visible;
-                if (manual || rflux)
+                if (manual || appointmentsWindowVisible)
                 {
                     var message = FormatReleaseDetails(manifest) +
                         "\n\nЭто обязательное обновление. RalreDex останется работать, пока пакет скачивается и проверяется. Затем приложение коротко перезапустится.";
-                    if (rflux && _appointmentsForm is not null)
+                    if (appointmentsWindowVisible && _appointmentsForm is not null)
                     {
                         MessageBox.Show(_appointmentsForm, message,
                             "Обязательное обновление RalreDex",
@@ -1399,7 +1399,7 @@ sealed class TrayApplicationContext : ApplicationContext
                 ("current-version", currentVersion),
                 ("product", "ralredex-agent"),
                 ("channel", _config.UpdateChannel),
-                ("platform", "windows-x64"),
+                ("platform", ApplicationInfo.UpdatePlatform),
                 ("install-dir", AppContext.BaseDirectory),
                 ("executable", "RalreDex.Agent.exe"),
                 ("parent-pid", Environment.ProcessId.ToString()),
