@@ -1398,16 +1398,16 @@ internal sealed class LocalStorageService : IDisposable
                 }
             }
 
-            var source                   = (byte[])reader[0];
+            var storedSalt = (byte[])reader[0];
             // Iterations are read from the slot rather than taken from KdfIterations, so a slot
             // created with another count still opens.
-            var iterations               = reader.GetInt32(1);
-            var wrapNonce                = (byte[])reader[2];
-            var wrappedKey               = (byte[])reader[3];
-            var wrapTag                  = (byte[])reader[4];
+            var iterations = reader.GetInt32(1);
+            var wrapNonce = (byte[])reader[2];
+            var wrappedKey = (byte[])reader[3];
+            var wrapTag = (byte[])reader[4];
             reader.Close();
             var activeKek = Rfc2898DeriveBytes.Pbkdf2(
-                password, source, iterations, HashAlgorithmName.SHA256, 32);
+                password, storedSalt, iterations, HashAlgorithmName.SHA256, 32);
             var output = new byte[wrappedKey.Length];
             var activeAad = BuildKeyWrapAad();
             try
@@ -1730,8 +1730,8 @@ internal sealed class LocalStorageService : IDisposable
 
         private long RetainUntil(long activityUtc)
         {
-            // Example: activity 1 700 000 000 with 30 days gives 1 700 000 000 + 30*86 400 = 1 702
-            // 592 000.
+            // Example: activity 1 700 000 000 with 30 days gives 1 700 000 000 + 30*86 400 =
+            // 1 702 592 000.
             return DateTimeOffset.FromUnixTimeSeconds(activityUtc).AddDays(_retentionDays).ToUnixTimeSeconds();
         }
 
