@@ -129,8 +129,7 @@ internal sealed class AppointmentsForm : Form
         {
             // Every async UI handler captures the generation before awaiting. Dispose increments
             // it, so a continuation that resumes after the form closed sees a mismatch and stops
-            // touching controls. The bare CanUseUi calls after awaits have no effect on control
-            // flow.
+            // touching controls.
             var lifetimeGeneration = _lifetimeGeneration;
             if (!CanUseUi(lifetimeGeneration))
             {
@@ -141,19 +140,16 @@ internal sealed class AppointmentsForm : Form
             if (_productTabs.SelectedTab == _lFluxPage)
             {
                 await _lFluxInbox.ActivateAsync();
-                CanUseUi(lifetimeGeneration);
             }
             else if (_stomFreeSlots != null && _productTabs.SelectedTab == _stomFreeSlotsPage)
             {
                 _lFluxInbox.SetActive(false);
                 await _stomFreeSlots.ActivateAsync();
-                CanUseUi(lifetimeGeneration);
             }
             else if (_productTabs.SelectedTab == _directorPage)
             {
                 _lFluxInbox.SetActive(false);
                 await _directorDashboard.ActivateAsync();
-                CanUseUi(lifetimeGeneration);
             }
             else
             {
@@ -268,7 +264,6 @@ internal sealed class AppointmentsForm : Form
             if (_rFluxEnabled)
             {
                 await RefreshAppointmentsAsync();
-                CanUseUi(lifetimeGeneration);
             }
         };
     }
@@ -372,7 +367,6 @@ internal sealed class AppointmentsForm : Form
         if (_rFluxEnabled)
         {
             await RefreshAppointmentsAsync();
-            CanUseUi(lifetimeGeneration);
         }
     }
 
@@ -483,7 +477,6 @@ internal sealed class AppointmentsForm : Form
         if (_lFluxEnabled)
         {
             await _lFluxInbox.StartAsync(selectFirst: _productTabs.SelectedTab == _lFluxPage);
-            CanUseUi(lifetimeGeneration);
         }
     }
 
