@@ -120,7 +120,6 @@ internal sealed class LFluxInboxControl : UserControl
             _pollTimer.Start();
         }
         await RefreshConversationsAsync(selectFirst, selectFirst && _isActive);
-        _ = CanUseUi(lifetimeGeneration);
     }
 
     public async Task ActivateAsync()
@@ -145,7 +144,6 @@ internal sealed class LFluxInboxControl : UserControl
         if (_conversationList.SelectedItem is LFluxConversation selected)
         {
             await LoadThreadAsync(selected.Id);
-            _ = CanUseUi(lifetimeGeneration);
         }
     }
 
@@ -413,9 +411,8 @@ internal sealed class LFluxInboxControl : UserControl
                 : $"{_conversations.Count} диалогов · непрочитанных: {Math.Max(0, feed.UnreadCount)}";
             SetUnreadCount(feed.UnreadCount);
 
-            if (refreshThread && _isActive && _conversationList.SelectedItem is LFluxConversation currentThread)
-                await LoadThreadAsync(currentThread.Id);
-            _ = CanUseUi(lifetimeGeneration);
+            if (refreshThread && _isActive && _conversationList.SelectedItem is LFluxConversation selectedConversation)
+                await LoadThreadAsync(selectedConversation.Id);
         }
         catch (OperationCanceledException) when (!CanUseUi(lifetimeGeneration))
         {
@@ -444,17 +441,17 @@ internal sealed class LFluxInboxControl : UserControl
                     _conversationList.Items.Add(item);
                 _conversationList.EndUpdate();
                 _conversationList.Enabled = true;
-                var selected = _selectedConversationId is null
+                var selectedIndex = _selectedConversationId is null
                     ? -1
                     : _conversations.FindIndex(item => item.Id == _selectedConversationId.Value);
                 // With no remembered selection the first cached conversation is chosen;
                 // offlineConversations.Count > 0 was checked above, so index 0 exists.
-                if (selected < 0) selected = 0;
-                _conversationList.SelectedIndex = selected;
+                if (selectedIndex < 0) selectedIndex = 0;
+                _conversationList.SelectedIndex = selectedIndex;
                 // As online, a changed selection first clears the previous thread; the view stays a
                 // local copy.
-                if (_selectedConversationId != _conversations[selected].Id) InvalidateThreadForSelection(_conversations[selected].Id);
-                _selectedConversationId = _conversations[selected].Id;
+                if (_selectedConversationId != _conversations[selectedIndex].Id) InvalidateThreadForSelection(_conversations[selectedIndex].Id);
+                _selectedConversationId = _conversations[selectedIndex].Id;
                 _isLocalThreadCopy = true;
                 _suppressSelection = false;
                 _operatorStatus.Text = "Нет связи · локальная копия";
@@ -499,7 +496,6 @@ internal sealed class LFluxInboxControl : UserControl
         if (_selectedConversationId != conversation.Id)
             InvalidateThreadForSelection(conversation.Id);
         await LoadThreadAsync(conversation.Id);
-        _ = CanUseUi(lifetimeGeneration);
     }
 
     private async Task LoadThreadAsync(Guid conversationId)
@@ -876,11 +872,11 @@ internal sealed class LFluxInboxControl : UserControl
         {
             var badge = new Rectangle(e.Bounds.Right - 48, e.Bounds.Top + 47, 28, 22);
             // Counts above 99 show as "99+" to fit the fixed 28×22 badge.
-            var bounds = item.UnreadCount > 99 ? "99+" : item.UnreadCount.ToString();
+            var badgeText = item.UnreadCount > 99 ? "99+" : item.UnreadCount.ToString();
             using var badgeBrush = new SolidBrush(Color.FromArgb(214, 45, 52));
             e.Graphics.FillEllipse(badgeBrush, badge);
             using var countFont = new Font(Font, FontStyle.Bold);
-            TextRenderer.DrawText(e.Graphics, bounds, countFont, badge, Color.White,
+            TextRenderer.DrawText(e.Graphics, badgeText, countFont, badge, Color.White,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
     }
