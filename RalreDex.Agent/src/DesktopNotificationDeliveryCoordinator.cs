@@ -254,17 +254,16 @@ internal sealed class DesktopNotificationDeliveryCoordinator
     {
         try
         {
-            // Sorted newest first, so when the cap is hit the oldest leases are the ones dropped,
-            // whatever the variable name suggests.
-            var oldest = _pending.Values
+            // Sorted newest first, so when the cap is hit the oldest leases are the ones dropped.
+            var newest = _pending.Values
                 .OrderByDescending(item => item.DisplayedAt)
                 .Take(MaximumPendingLeases)
                 .ToArray();
             // An empty set is written as an empty payload, which LoadPending reads back as no
             // pending leases.
-            var payload = oldest.Length == 0
+            var payload = newest.Length == 0
                 ? string.Empty
-                : JsonSerializer.Serialize(oldest, JsonOptions);
+                : JsonSerializer.Serialize(newest, JsonOptions);
             DpapiSecretStore.Write(_statePath, payload);
         }
         catch (Exception ex)
