@@ -244,12 +244,12 @@ internal sealed class PairingPreview
 
     private bool IsAuthorityValid()
     {
-        var fieldsValid = Bounded(Organization, 1, 200) && Bounded(CompanyName, 0, 200) && Bounded(SiteName, 1, 200) &&
+        var basicFieldsValid = Bounded(Organization, 1, 200) && Bounded(CompanyName, 0, 200) && Bounded(SiteName, 1, 200) &&
             Uri.TryCreate(SiteUrl, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps &&
             Role is "workplace" or "director" && WorkplaceMode is "personal" or "shared" or "os-profiles";
         // A director is only allowed in personal mode; any other role and mode pair outside the
         // listed values fails.
-        return fieldsValid && !(Role == "director" && WorkplaceMode != "personal") && Bounded(Label, 0, 200) &&
+        return basicFieldsValid && !(Role == "director" && WorkplaceMode != "personal") && Bounded(Label, 0, 200) &&
             Bounded(ProfileLabel, 0, 200) && ExpectedEmployeeCount is >= 1 and <= 50 && Products is not null &&
             Products.Count is >= 1 and <= 16 && Products.All(product => !string.IsNullOrWhiteSpace(product) && product.Trim().Length <= 100);
     }
